@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace MyRGB.App;
+
+public partial class MainWindow : Window
+{
+}

@@ -1,0 +1,7 @@
+using Avalonia.Media;
+using MyRGB.App.Themes;
+
+namespace MyRGB.App.ViewModels;
+
+/// <summary>Traffic-light verdict for a couch-view facet.</summary>
+public enum Readiness { Ready, Caution, Unknown }

@@ -1,0 +1,20 @@
+namespace MyRGB.Core.Effects.BuiltIn;
+
+/// <summary>
+/// A glowing eye sweeping back and forth.
+/// </summary>
+internal sealed class CylonEffect : Effect
+{
+    /// <summary>
+    /// The parameter ids "color", "speed" and "width" are the keys the effect reads its settings
+    /// by, so renaming one breaks saved settings. Speed runs 1 to 10 in whole steps.
+    /// </summary>
+    public static readonly EffectDefinition Definition = new(
+        "cylon", "Cylon", "A glowing eye sweeps back and forth across your desk.", "Animated",
+        [
+            new ColorParameter("color", "Color", new Rgb(255, 40, 40)),
+            new NumberParameter("speed", "Speed", 1, 10, 4, Step: 1),
+            new NumberParameter("width", "Eye width", 3, 40, 12, Step: 1),
+        ],
+        () => new CylonEffect());
+}
