@@ -25,4 +25,9 @@ public enum DeviceType
     Accessory = 16,
     Keypad = 17,
     Monitor = 18,
+
+    // The names OpenRGB and the device list use; aliases share the value they mean.
+    Mousemat = MouseMat, Other = Accessory, MotherboardZone = Motherboard, RamModule = Memory,
+    Fan = Cooler, Controller = LedStrip, Headphones = 19, DramModule = 20, Chipset = 21,
+    Storage = 22, Temperature = 23, System = 24, MassStorage = 25,
 }

@@ -14,5 +14,7 @@ public enum ProviderStatus
     Stopped,
     Connecting,
     Connected,
+    /// <summary>The same as Connected.</summary>
+    Ready = Connected,
     Error,
 }

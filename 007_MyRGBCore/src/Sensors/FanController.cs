@@ -54,7 +54,7 @@ public sealed class FanController
     /// its own curve says. Evaluated in the unrounded domain on both sides.</summary>
     public static double? Target(FanSetting? setting, Func<string, double?> read, string guardKey)
     {
-        if (setting is null || setting.Mode == FanMode.Off)
+        if (setting is null || setting.Mode == FanMode.Auto)
         {
             return null;
         }

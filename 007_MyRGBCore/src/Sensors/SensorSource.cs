@@ -17,6 +17,7 @@ public static class SensorKeys
     /// </summary>
     public const string AvgTemp = "avg.temp";
     public const string GpuTemp = "gpu.temp";
+    public const string Gpu = GpuTemp;
     public const string GpuHotspot = "gpu.hotspot";
     public const string GpuMemoryTemp = "gpu.memtemp";
     public const string GpuLoad = "gpu.load";

@@ -17,4 +17,18 @@ internal sealed class CylonEffect : Effect
             new NumberParameter("width", "Eye width", 3, 40, 12, Step: 1),
         ],
         () => new CylonEffect());
+
+    public override void Render(in FrameContext frame, ReadOnlySpan<LedPoint> leds, Span<Rgb> output)
+    {
+        var s = Settings;
+        var color = s.Color("color");
+        var half = s.Number("width") / 200;
+        // The eye's centre swings from edge to edge and back, easing at each end.
+        var centre = 0.5 - 0.5 * Math.Cos(frame.Time * s.Number("speed") * 0.3);
+        for (var i = 0; i < leds.Length; i++)
+        {
+            var d = Math.Abs(leds[i].X - centre);
+            output[i] = d < half ? color.Scale(1 - d / half) : Rgb.Black;
+        }
+    }
 }

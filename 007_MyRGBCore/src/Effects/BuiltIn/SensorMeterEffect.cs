@@ -35,4 +35,24 @@ internal sealed class SensorMeterEffect : Effect
     /// than blended from a made-up start.
     /// </summary>
     private double _shown = double.NaN;
+
+    public override void Render(in FrameContext frame, ReadOnlySpan<LedPoint> leds, Span<Rgb> output)
+    {
+        var s = Settings;
+        var label = s.Choice("sensor");
+        var key = SensorKeys.Followable.FirstOrDefault(f => f.Label == label).Key ?? SensorKeys.GpuTemp;
+        double low = s.Number("low"), high = s.Number("high");
+        if (SensorFeed.Get(key) is { } value && !double.IsNaN(value))
+            // Eases toward the reading, about two thirds of the way each second.
+            _shown = double.IsNaN(_shown) ? value : _shown + (value - _shown) * Math.Min(1, frame.DeltaTime);
+        // Before any reading the lights sit at the cool end.
+        var heat = double.IsNaN(_shown) ? 0 : Math.Clamp((_shown - low) / Math.Max(1, high - low), 0, 1);
+        Rgb cool = s.Color("cool"), hot = s.Color("hot");
+        if (s.Choice("style") == "Meter")
+        {
+            for (var i = 0; i < leds.Length; i++)
+                output[i] = leds[i].LocalX <= heat ? Rgb.Lerp(cool, hot, leds[i].LocalX) : Rgb.Black;
+        }
+        else output.Fill(Rgb.Lerp(cool, hot, heat));
+    }
 }

@@ -112,4 +112,47 @@ internal sealed class VisualizerEffect : Effect
     /// and smoothing.
     /// </summary>
     private readonly float[] _shown = new float[32];
+
+    public override void Render(in FrameContext frame, ReadOnlySpan<LedPoint> leds, Span<Rgb> output)
+    {
+        var s = Settings;
+        var audio = Audio.AudioFeed.Get();
+        double dt = frame.DeltaTime, t = frame.Time * s.Number("speed") / 100;
+        double amplitude = s.Number("amplitude") / 100, treble = s.Number("treble") / 100;
+        double decay = s.Number("decay") / 100, filter = s.Number("filter") / 100;
+        var bands = Average(audio.Bands, (int)s.Number("average"), s.Choice("averageMode") == "Smooth");
+        for (var b = 0; b < _shown.Length && b < bands.Length; b++)
+        {
+            // Treble boost tilts the bands linearly: 100 % leaves them as they are.
+            var target = (float)Math.Min(1, bands[b] * amplitude * (1 + (treble - 1) * b / (bands.Length - 1)));
+            // Rises are smoothed by the filter; falls keep the decay share per 1/30 s.
+            _shown[b] = target >= _shown[b]
+                ? (float)(_shown[b] * filter + target * (1 - filter))
+                : Math.Max(target, (float)(_shown[b] * Math.Pow(decay, dt * 30)));
+        }
+        var bass = Math.Min(1, (_shown[0] + _shown[1] + _shown[2] + _shown[3]) / 4 * s.Number("bass") / 70);
+
+        // After the silence timeout the background fades up over half a second, and back down on sound.
+        _quietFor = audio.Level < 0.01 ? _quietFor + dt : 0;
+        _bgFade = Math.Clamp(_bgFade + (_quietFor > s.Number("timeout") ? dt : -dt) * 2, 0, 1);
+        var bgLevel = Math.Max(s.Number("bgBrightness") / 100, _bgFade);
+
+        string style = s.Choice("style"), fg = s.Choice("foreground"), bg = s.Choice("background");
+        var whole = s.Choice("drawOn") == "Whole desk";
+        // A single row has no height to draw bars in, so there each LED shows its band as brightness.
+        var flat = true;
+        for (var i = 1; i < leds.Length && flat; i++) flat = (whole ? leds[i].Y == leds[0].Y : leds[i].LocalY == leds[0].LocalY);
+        for (var i = 0; i < leds.Length; i++)
+        {
+            double x = whole ? leds[i].X : leds[i].LocalX, up = 1 - (whole ? leds[i].Y : leds[i].LocalY);
+            var back = Pattern(bg, x, up, t).Scale(bgLevel);
+            output[i] = style switch
+            {
+                "Bar" => Math.Abs(x - 0.5) * 2 <= bass ? Pattern(fg, x, bass, t) : back,
+                "Single color" => Rgb.Lerp(back, Pattern(fg, x, bass, t), bass),
+                _ when flat => Rgb.Lerp(back, Pattern(fg, x, 1, t), _shown[Math.Clamp((int)(x * _shown.Length), 0, _shown.Length - 1)]),
+                _ => up < _shown[Math.Clamp((int)(x * _shown.Length), 0, _shown.Length - 1)] ? Pattern(fg, x, up, t) : back,
+            };
+        }
+    }
 }

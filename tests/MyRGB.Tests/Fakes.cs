@@ -1,0 +1,39 @@
+using MyRGB.Core;
+using MyRGB.Core.Devices;
+
+namespace MyRGB.Tests;
+
+/// <summary>A device that keeps what it was last sent.</summary>
+sealed class FakeDevice(string id, int leds, string? hardwareKey = null, DeviceType type = DeviceType.LedStrip) : IRgbDevice
+{
+    public string Id => id;
+    public string Name => id;
+    public string Vendor => "Test";
+    public DeviceType Type => type;
+    public string ProviderId => "fake";
+    public string HardwareKey => hardwareKey ?? id;
+    public IReadOnlyList<LedInfo> Leds { get; } = Enumerable.Range(0, leds).Select(i => new LedInfo($"L{i}", leds == 1 ? 0 : i / (float)(leds - 1), 0)).ToList();
+    public IReadOnlyList<ZoneInfo> Zones => [new ZoneInfo("All", 0, leds)];
+    public Rgb[]? Last;
+    public int Writes;
+
+    public ValueTask ApplyAsync(ReadOnlyMemory<Rgb> colors, CancellationToken ct = default)
+    {
+        Last = colors.ToArray();
+        Writes++;
+        return ValueTask.CompletedTask;
+    }
+}
+
+sealed class FakeProvider(string id, int priority, params IRgbDevice[] devices) : IDeviceProvider
+{
+    public string Id => id;
+    public string DisplayName => id;
+    public int Priority => priority;
+    public ProviderStatus Status => ProviderStatus.Connected;
+    public string StatusMessage => "";
+    public event EventHandler? DevicesChanged;
+    public Task<IReadOnlyList<IRgbDevice>> DiscoverAsync(CancellationToken ct = default) => Task.FromResult<IReadOnlyList<IRgbDevice>>(devices);
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public void Changed() => DevicesChanged?.Invoke(this, EventArgs.Empty);
+}
