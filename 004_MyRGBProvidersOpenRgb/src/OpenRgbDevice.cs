@@ -72,6 +72,13 @@ internal sealed partial class OpenRgbDevice : IResizableDevice
     /// <summary>Zones the user can resize.</summary>
     public IReadOnlyList<ResizableZone> ResizableZones { get; }
 
+    public ValueTask ResizeZoneAsync(string zone, int ledCount, CancellationToken ct = default)
+    {
+        var index = Data.Zones.ToList().FindIndex(z => z.Name.Equals(zone, StringComparison.OrdinalIgnoreCase));
+        return index < 0 ? throw new ArgumentException($"No zone '{zone}' on {Name}.", nameof(zone))
+            : _client.ResizeZoneAsync(_index, index, ledCount, ct);
+    }
+
     public ValueTask ApplyAsync(ReadOnlyMemory<Rgb> colors, CancellationToken ct = default)
     {
         // An empty frame sends nothing to the server.

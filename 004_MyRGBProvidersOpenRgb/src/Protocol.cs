@@ -99,6 +99,23 @@ internal static class Protocol
     /// <summary>Total size of an UPDATELEDS packet: the header, a data size, an LED count, and one colour per LED.</summary>
     public static int UpdateLedsSize(int ledCount) => HeaderSize + 4 + 2 + (4 * ledCount);
 
+    /// <summary>Writes an UPDATELEDS packet of <see cref="UpdateLedsSize"/> bytes: R, G, B and a zero pad per LED.</summary>
+    public static void WriteUpdateLeds(Span<byte> dest, uint deviceIndex, ReadOnlySpan<Rgb> colors)
+    {
+        var dataSize = (uint)(4 + 2 + 4 * colors.Length);
+        WriteHeader(dest, deviceIndex, PacketId.UpdateLeds, dataSize);
+        BinaryPrimitives.WriteUInt32LittleEndian(dest[HeaderSize..], dataSize);
+        BinaryPrimitives.WriteUInt16LittleEndian(dest[(HeaderSize + 4)..], (ushort)colors.Length);
+        var at = HeaderSize + 6;
+        foreach (var c in colors)
+        {
+            dest[at++] = c.R;
+            dest[at++] = c.G;
+            dest[at++] = c.B;
+            dest[at++] = 0;
+        }
+    }
+
     public static ControllerData ParseController(ReadOnlySpan<byte> data, uint version)
     {
         var reader = new Reader(data);

@@ -1,0 +1,135 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using MyRGB.Core.Devices;
+
+namespace MyRGB.Providers.OpenRgb;
+
+/// <summary>
+/// Every controller of an OpenRGB SDK server, one device each, switched to its custom (direct) mode.
+/// </summary>
+public sealed class OpenRgbProvider : IDeviceProvider
+{
+    private readonly OpenRgbOptions _options;
+    private readonly ILogger _log;
+    private readonly SemaphoreSlim _gate = new(1, 1);
+    private OpenRgbClient? _client;
+    private IReadOnlyList<IRgbDevice> _devices = [];
+    private volatile bool _stale = true;
+    private bool _launched;
+
+    public OpenRgbProvider(OpenRgbOptions options, ILogger<OpenRgbProvider>? log = null)
+    {
+        _options = options;
+        _log = log ?? NullLogger<OpenRgbProvider>.Instance;
+    }
+
+    public string Id => "openrgb";
+    public string DisplayName => "OpenRGB";
+    /// <summary>Below the native providers, so their devices win the same hardware.</summary>
+    public int Priority => 0;
+    public ProviderStatus Status { get; private set; }
+    public string StatusMessage { get; private set; } = "";
+    public event EventHandler? DevicesChanged;
+
+    public async Task<IReadOnlyList<IRgbDevice>> DiscoverAsync(CancellationToken ct = default)
+    {
+        await _gate.WaitAsync(ct);
+        try
+        {
+            if (_client is not { Connected: true })
+            {
+                if (_client is not null) await _client.DisposeAsync();
+                _client = null;
+                Set(ProviderStatus.Connecting, $"Connecting to {_options.Host}:{_options.Port}");
+                _client = await ConnectAsync(ct);
+                if (_client is null) return _devices = [];
+                _client.DeviceListUpdated += OnDeviceListUpdated;
+                _client.Disconnected += OnDisconnected;
+                _stale = true;
+            }
+
+            if (_stale)
+            {
+                // Cleared before reading, so a change announced during the read is read again.
+                _stale = false;
+                var count = await _client.GetControllerCountAsync(ct);
+                var devices = new List<IRgbDevice>(count);
+                for (var i = 0u; i < count; i++)
+                {
+                    var data = await _client.GetControllerAsync(i, ct);
+                    await _client.SetCustomModeAsync(i, ct);
+                    devices.Add(new OpenRgbDevice(_client, i, data));
+                }
+                _devices = devices;
+            }
+            Set(ProviderStatus.Connected, _devices.Count == 1 ? "1 device" : $"{_devices.Count} devices");
+            return _devices;
+        }
+        catch (Exception ex) when (ex is IOException or SocketException or InvalidDataException or TimeoutException)
+        {
+            _log.LogWarning(ex, "Reading OpenRGB's devices failed");
+            Set(ProviderStatus.Error, "OpenRGB stopped answering: " + ex.Message);
+            return _devices = [];
+        }
+        finally { _gate.Release(); }
+    }
+
+    /// <summary>Connects; when nothing answers and a path is set, starts OpenRGB once and retries for ten seconds.</summary>
+    private async Task<OpenRgbClient?> ConnectAsync(CancellationToken ct)
+    {
+        var deadline = DateTime.UtcNow;
+        while (true)
+        {
+            try
+            {
+                var client = await OpenRgbClient.ConnectAsync(_options.Host, _options.Port, "MyRGB", ct);
+                _log.LogInformation("Connected to OpenRGB at {Host}:{Port} (protocol {Version})", _options.Host, _options.Port, client.ProtocolVersion);
+                return client;
+            }
+            catch (Exception ex) when (ex is SocketException or IOException || ex is OperationCanceledException && !ct.IsCancellationRequested)
+            {
+                if (!_launched && _options.AutoStart && File.Exists(_options.ExecutablePath))
+                {
+                    _launched = true;
+                    _log.LogInformation("Starting {Path}", _options.ExecutablePath);
+                    Process.Start(new ProcessStartInfo(_options.ExecutablePath, ["--server", "--server-port", _options.Port.ToString()]) { UseShellExecute = false });
+                    deadline = DateTime.UtcNow.AddSeconds(10);
+                }
+                if (DateTime.UtcNow >= deadline)
+                {
+                    Set(ProviderStatus.Error, $"OpenRGB isn't running on {_options.Host}:{_options.Port}");
+                    return null;
+                }
+                await Task.Delay(500, ct);
+            }
+        }
+    }
+
+    private void OnDeviceListUpdated()
+    {
+        _stale = true;
+        DevicesChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void OnDisconnected(Exception? error)
+    {
+        _log.LogWarning(error, "Lost the connection to OpenRGB");
+        Set(ProviderStatus.Error, "Lost the connection to OpenRGB");
+        DevicesChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void Set(ProviderStatus status, string message)
+    {
+        Status = status;
+        StatusMessage = message;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_client is not null) await _client.DisposeAsync();
+        _client = null;
+        Set(ProviderStatus.Stopped, "");
+    }
+}
