@@ -210,6 +210,8 @@ internal sealed class KeyboardControls : IAsyncDisposable
   {
     // Media keys need the extended-key flag; Scroll Lock is sent without it. Each tap is a press
     // then a release.
+    // Key injection is a Windows call; elsewhere the press is dropped so the controls loop lives on.
+    if (!OperatingSystem.IsWindows()) return;
     uint down = key == ScrollLock ? 0 : ExtendedKey;
     keybd_event(key, 0, down, 0);
     keybd_event(key, 0, down | KeyUp, 0);
