@@ -37,7 +37,7 @@ public interface ICloud
     Task SignOutAsync();
 
     /// <summary>Delete the account.</summary>
-    Task DeleteAccountAsync(CancellationToken ct);
+    Task DeleteAccountAsync(CancellationToken ct = default);
 
     /// <summary>The synced presets saved for this account.</summary>
     Task<IReadOnlyList<RemotePreset>> GetSyncedPresetsAsync(CancellationToken ct);
@@ -46,23 +46,23 @@ public interface ICloud
     Task PutSyncedPresetsAsync(IReadOnlyCollection<RemotePreset> presets, CancellationToken ct);
 
     /// <summary>A page of community presets.</summary>
-    Task<IReadOnlyList<SharedPreset>> BrowseAsync(string? search, CommunitySort sort, CancellationToken ct);
+    Task<IReadOnlyList<SharedPreset>> BrowseAsync(string? search, CommunitySort sort, CancellationToken ct = default);
 
     /// <summary>Share a copy of <paramref name="preset"/> with a genre swatch.</summary>
-    Task ShareAsync(Preset preset, IReadOnlyList<string> swatch, string description, CancellationToken ct);
+    Task ShareAsync(Preset preset, IReadOnlyList<string> swatch, string description, CancellationToken ct = default);
 
     /// <summary>Delete one of this account's shares.</summary>
-    Task DeleteSharedAsync(Guid id, CancellationToken ct);
+    Task DeleteSharedAsync(Guid id, CancellationToken ct = default);
 
     /// <summary>Record that this preset was installed.</summary>
-    Task CountInstallAsync(Guid id, CancellationToken ct);
+    Task CountInstallAsync(Guid id, CancellationToken ct = default);
 
     /// <summary>Report a shared preset for moderation.</summary>
-    Task ReportAsync(Guid id, string reason, CancellationToken ct);
+    Task ReportAsync(Guid id, string reason, CancellationToken ct = default);
 
     /// <summary>Get this account's supporter status.</summary>
-    Task<SupporterStatus> GetSupportAsync(CancellationToken ct);
+    Task<SupporterStatus> GetSupportAsync(CancellationToken ct = default);
 
     /// <summary>Show or hide the supporter badge next to this account's community presets.</summary>
-    Task SetBadgeVisibleAsync(bool visible, CancellationToken ct);
+    Task SetBadgeVisibleAsync(bool visible, CancellationToken ct = default);
 }
