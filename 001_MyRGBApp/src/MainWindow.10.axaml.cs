@@ -9,6 +9,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
 using MyRGB.App.CompiledAvaloniaXaml;
+using CompiledBinding = Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension;
 
 namespace MyRGB.App;
 

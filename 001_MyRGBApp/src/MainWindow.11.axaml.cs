@@ -29,7 +29,7 @@ public partial class MainWindow : Window
 
         var caption = new TextBlock();
         caption.Classes.Add("kicker");
-        caption.Bind(TextBlock.TextProperty, new Binding("Title"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Label"));
         stack.Children.Add(caption);
 
         var reading = new TextBlock
@@ -37,9 +37,9 @@ public partial class MainWindow : Window
             FontSize = 30,
             FontWeight = FontWeight.Bold,
         };
-        reading.Bind(TextBlock.TextProperty, new Binding("ValueText"));
-        reading.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
-        reading.Bind(Visual.IsVisibleProperty, new Binding("IsAvailable"));
+        reading.Bind(TextBlock.TextProperty, new Binding("Value"));
+        reading.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
+        reading.Bind(Visual.IsVisibleProperty, new Binding("Available"));
         stack.Children.Add(reading);
 
         var notice = new TextBlock
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             notice.Foreground = subtleBrush;
         // The negated binding shows the notice exactly when the reading is hidden, so only one of
         // them is visible at a time.
-        notice.Bind(Visual.IsVisibleProperty, new Binding("!IsAvailable"));
+        notice.Bind(Visual.IsVisibleProperty, new Binding("!Available"));
         notice.Margin = new Thickness(0, 8, 0, 9);
         stack.Children.Add(notice);
 
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         meter.Classes.Add("meter");
         meter.Bind(ProgressBar.ValueProperty, new Binding("Percent"));
         meter.Height = 5;
-        meter.Bind(ProgressBar.ForegroundProperty, new Binding("AccentBrush"));
+        meter.Bind(ProgressBar.ForegroundProperty, new Binding("Brush"));
         stack.Children.Add(meter);
 
         return card;

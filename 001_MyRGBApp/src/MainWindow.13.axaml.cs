@@ -12,7 +12,7 @@ namespace MyRGB.App;
 
 public partial class MainWindow : Window
 {
-    private class XamlClosure_1
+    private partial class XamlClosure_1
     {
         public static object Build_33(global::System.IServiceProvider P_0)
         {
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
             Grid.SetColumn(badge, 1);
             badge.Classes.Add("badge");
             var badgeText = new TextBlock();
-            badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("Speed"));
             badge.Child = badgeText;
             header.Children.Add(badge);
 
@@ -76,8 +76,8 @@ public partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Left
             };
-            selector.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
-            selector.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedOption"));
+            selector.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
+            selector.Bind(ComboBox.SelectedItemProperty, new Binding("Mode"));
             stack.Children.Add(selector);
 
             var description = new TextBlock
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             description.Classes.Add("muted");
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Bind(TextBlock.TextProperty, new Binding("Status"));
             stack.Children.Add(description);
 
             return card;

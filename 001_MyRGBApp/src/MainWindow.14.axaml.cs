@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             var subtitle = new TextBlock();
             subtitle.Classes.Add("muted");
             var vendorRun = new Run();
-            vendorRun.Bind(Run.TextProperty, new Binding("Vendor"));
+            vendorRun.Bind(Run.TextProperty, new Binding("RunningText"));
             // Literal runs and spaces sit between the vendor and version runs to form the
             // separator. An empty Version still leaves the separator visible.
             subtitle.Inlines!.Add(vendorRun);
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
                 Height = 8,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            statusDot.Bind(Shape.FillProperty, new Binding("StatusBrush"));
+            statusDot.Bind(Shape.FillProperty, new Binding("VerdictBrush"));
             badgeContent.Children.Add(statusDot);
 
             var statusText = new TextBlock
@@ -102,12 +102,12 @@ public partial class MainWindow : Window
                 FontSize = 12,
                 Foreground = new ImmutableSolidColorBrush(Colors.White)
             };
-            statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            statusText.Bind(TextBlock.TextProperty, new Binding("VerdictTitle"));
             badgeContent.Children.Add(statusText);
 
             var description = new TextBlock();
             description.Classes.Add("body");
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Bind(TextBlock.TextProperty, new Binding("Verdict"));
             content.Children.Add(description);
 
             // Features now handled by the app
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             // Visibility follows HasReplacedFeatures rather than the list's item count, so the
             // view model must keep each Has* flag in step with its collection. Otherwise a kicker
             // heading shows above an empty list, or a filled list stays hidden.
-            replacedSection.Bind(Visual.IsVisibleProperty, new Binding("HasReplacedFeatures"));
+            replacedSection.Bind(Visual.IsVisibleProperty, new Binding("HasControlledDevices"));
             content.Children.Add(replacedSection);
 
             var replacedKicker = new TextBlock { Text = "MYRGB NOW RUNS" };
@@ -127,12 +127,12 @@ public partial class MainWindow : Window
                 ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_36(serviceProvider)),
                 ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_37(serviceProvider))
             };
-            replacedList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReplacedFeatures"));
+            replacedList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ControlledDevices"));
             replacedSection.Children.Add(replacedList);
 
             // Features the app does not cover
             var missingSection = new StackPanel { Spacing = 6 };
-            missingSection.Bind(Visual.IsVisibleProperty, new Binding("HasMissingFeatures"));
+            missingSection.Bind(Visual.IsVisibleProperty, new Binding("HasLosses"));
             content.Children.Add(missingSection);
 
             var missingKicker = new TextBlock { Text = "WHAT MYRGB DOESN'T REPLACE" };
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             {
                 ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_38(serviceProvider))
             };
-            missingList.Bind(ItemsControl.ItemsSourceProperty, new Binding("MissingFeatures"));
+            missingList.Bind(ItemsControl.ItemsSourceProperty, new Binding("YouWouldLose"));
             missingSection.Children.Add(missingList);
 
             // Informational note
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             // theme switches. The key has to exist in the resources reachable from the card, or
             // the background stays unset.
             note.Bind(Border.BackgroundProperty, note.GetResourceObservable("InfoWashBrush"));
-            note.Bind(Visual.IsVisibleProperty, new Binding("HasNote"));
+            note.Bind(Visual.IsVisibleProperty, new Binding("HasTip"));
             content.Children.Add(note);
 
             var noteGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
             var noteText = new TextBlock();
             Grid.SetColumn(noteText, 1);
             noteText.Classes.Add("body");
-            noteText.Bind(TextBlock.TextProperty, new Binding("Note"));
+            noteText.Bind(TextBlock.TextProperty, new Binding("Tip"));
             noteGrid.Children.Add(noteText);
 
             // Components installed with the vendor software
@@ -204,14 +204,14 @@ public partial class MainWindow : Window
             // Bound to the negation of IsConfirmingUninstall while the confirmation box binds to
             // the plain flag, so toggling that one property swaps the action row for the
             // confirmation. The two are never shown together.
-            actions.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirmingUninstall"));
+            actions.Bind(Visual.IsVisibleProperty, new Binding("!Confirming"));
             content.Children.Add(actions);
 
             var uninstallButton = new Button();
             uninstallButton.Classes.Add("accent");
             // With Name "Studio" this shows "Uninstall Studio…".
             uninstallButton.Bind(ContentControl.ContentProperty, new Binding("Name") { StringFormat = "Uninstall {0}…" });
-            uninstallButton.Bind(Button.CommandProperty, new Binding("RequestUninstallCommand"));
+            uninstallButton.Bind(Button.CommandProperty, new Binding("AskUninstallCommand"));
             // When CanUninstall is false the button is hidden but the row around it stays visible,
             // leaving an empty row with its spacing.
             uninstallButton.Bind(Visual.IsVisibleProperty, new Binding("CanUninstall"));
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
             };
             confirm.Bind(Border.BackgroundProperty, confirm.GetResourceObservable("SurfaceRaisedBrush"));
             confirm.Bind(Border.BorderBrushProperty, confirm.GetResourceObservable("WarningBrush"));
-            confirm.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingUninstall"));
+            confirm.Bind(Visual.IsVisibleProperty, new Binding("Confirming"));
             content.Children.Add(confirm);
 
             var confirmContent = new StackPanel { Spacing = 10 };
@@ -250,7 +250,7 @@ public partial class MainWindow : Window
 
             var openUninstallerButton = new Button { Content = "Open uninstaller" };
             openUninstallerButton.Classes.Add("accent");
-            openUninstallerButton.Bind(Button.CommandProperty, new Binding("ConfirmUninstallCommand"));
+            openUninstallerButton.Bind(Button.CommandProperty, new Binding("UninstallCommand"));
             confirmButtons.Children.Add(openUninstallerButton);
 
             var cancelButton = new Button { Content = "Cancel" };
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
 
             var uninstallStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
             uninstallStatus.Classes.Add("muted");
-            uninstallStatus.Bind(TextBlock.TextProperty, new Binding("UninstallStatus"));
+            uninstallStatus.Bind(TextBlock.TextProperty, new Binding("Status"));
             // Kept outside both the action row and the confirmation box, so uninstall progress or
             // errors stay visible whichever of the two is showing.
             content.Children.Add(uninstallStatus);

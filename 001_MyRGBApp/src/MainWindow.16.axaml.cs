@@ -21,7 +21,7 @@ public partial class MainWindow : Window
             button.Classes.Add("swatch");
             // Toggles the "picked" class from the item's IsPicked, so the style follows the
             // selection without code in the item.
-            button.BindClass("picked", new Binding("IsPicked"), null);
+            button.BindClass("picked", new Binding("IsSelected"), null);
             button.Bind(Button.CommandProperty, new Binding("PickCommand"));
             // The swatch colour comes from the item's Brush, not from a style, so each button
             // shows its own colour.

@@ -6,10 +6,4 @@ namespace MyRGB.App;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        // Compiled XAML bindings expect MainViewModel as the data context.
-        DataContext = new MainViewModel();
-    }
 }

@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         // HasPreview, so exactly one of them shows.
         Border swatch = new Border();
         content.Children.Add(swatch);
-        swatch.Bind(Border.BackgroundProperty, new Binding("SwatchBrush"));
+        swatch.Bind(Border.BackgroundProperty, new Binding("Swatch"));
         swatch.CornerRadius = new CornerRadius(9.0, 9.0, 9.0, 9.0);
         swatch.Bind(Visual.IsVisibleProperty, new Binding("!HasPreview"));
 

@@ -15,14 +15,9 @@ using CommunityToolkit.Mvvm.Input;
 using MyRGB.Api;
 using MyRGB.Audio;
 using MyRGB.Core;
-using MyRGB.Core.Animations;
 using MyRGB.Core.Devices;
 using MyRGB.Core.Effects;
-using MyRGB.Core.Recipes;
-using MyRGB.Core.Zoning;
-using MyRGB.App.Assets;
 using MyRGB.App.Controls;
-using MyRGB.App.Resources;
 
 namespace MyRGB.App;
 
@@ -51,7 +46,7 @@ public partial class MainWindow : Window
         content.Children.Add(previewHost);
 
         var preview = new EffectPreview();
-        preview.Bind(EffectPreview.DefinitionProperty, new Binding("Definition"));
+        preview.Bind(EffectPreview.DefinitionProperty, new Binding("Effect"));
         preview.Bind(EffectPreview.SettingsProperty, new Binding("Settings"));
         preview.CornerRadius = 9;
         // The preview animates only while the pointer is over the nearest ancestor Border, which
@@ -61,15 +56,15 @@ public partial class MainWindow : Window
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Border) }
         });
-        preview.Bind(Visual.IsVisibleProperty, new Binding("CanPreview"));
+        preview.Bind(Visual.IsVisibleProperty, new Binding("Supported"));
         previewHost.Children.Add(preview);
 
         // The swatch and the preview share one panel and bind to CanPreview and its negation, so
         // exactly one of them shows in the 84-pixel slot at a time.
         var swatch = new Border();
-        swatch.Bind(Border.BackgroundProperty, new Binding("SwatchBrush"));
+        swatch.Bind(Border.BackgroundProperty, new Binding("Swatch"));
         swatch.CornerRadius = new CornerRadius(9);
-        swatch.Bind(Visual.IsVisibleProperty, new Binding("!CanPreview"));
+        swatch.Bind(Visual.IsVisibleProperty, new Binding("!Supported"));
         previewHost.Children.Add(swatch);
 
         var info = new StackPanel
@@ -104,13 +99,13 @@ public partial class MainWindow : Window
         meta.Inlines.Add(new Run { Text = " · " });
         meta.Inlines.Add(" ");
         var categoryRun = new Run();
-        categoryRun.Bind(Run.TextProperty, new Binding("Category"));
+        categoryRun.Bind(Run.TextProperty, new Binding("Downloads"));
         meta.Inlines.Add(categoryRun);
         metaRow.Children.Add(meta);
 
         var supporterBadge = new Border();
         supporterBadge.Classes.Add("supporter");
-        supporterBadge.Bind(Visual.IsVisibleProperty, new Binding("IsSupporter"));
+        supporterBadge.Bind(Visual.IsVisibleProperty, new Binding("AuthorSupporter"));
         ToolTip.SetTip(supporterBadge, "Supports MyRGB");
         supporterBadge.Child = new TextBlock { Text = "♥" };
         metaRow.Children.Add(supporterBadge);
@@ -129,7 +124,7 @@ public partial class MainWindow : Window
 
         var warning = new TextBlock();
         warning.Classes.Add("muted");
-        warning.Bind(TextBlock.TextProperty, new Binding("UnsupportedReason"));
+        warning.Bind(TextBlock.TextProperty, new Binding("Unsupported"));
         // If the resource is missing, or is not a brush, the warning keeps the muted foreground;
         // the cast yields null rather than throwing.
         if (this.TryFindResource("WarningBrush", out var warningBrush))
@@ -138,7 +133,7 @@ public partial class MainWindow : Window
         }
         // The warning shares the swatch's condition, so a card that cannot preview shows its
         // reason in place of nothing.
-        warning.Bind(Visual.IsVisibleProperty, new Binding("!CanPreview"));
+        warning.Bind(Visual.IsVisibleProperty, new Binding("!Supported"));
         info.Children.Add(warning);
 
         var actions = new StackPanel
@@ -159,25 +154,25 @@ public partial class MainWindow : Window
         removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
         // Remove is only visible for installed effects; Install stays visible either way, so its
         // command decides what a second install does.
-        removeButton.Bind(Visual.IsVisibleProperty, new Binding("IsInstalled"));
+        removeButton.Bind(Visual.IsVisibleProperty, new Binding("IsMine"));
         actions.Children.Add(removeButton);
 
         var reportButton = new Button { Content = "Report" };
         reportButton.Classes.Add("link");
-        reportButton.Bind(Button.CommandProperty, new Binding("ReportCommand"));
+        reportButton.Bind(Button.CommandProperty, new Binding("AskReportCommand"));
         reportButton.Bind(Visual.IsVisibleProperty, new Binding("CanReport"));
         actions.Children.Add(reportButton);
 
         // The reason box and its buttons are shown while IsReporting is true; Report and Cancel
         // are expected to toggle that state through their commands.
         var reportPanel = new StackPanel { Spacing = 6 };
-        reportPanel.Bind(Visual.IsVisibleProperty, new Binding("IsReporting"));
+        reportPanel.Bind(Visual.IsVisibleProperty, new Binding("Reporting"));
         reportPanel.Margin = new Thickness(2, 0, 2, 0);
         content.Children.Add(reportPanel);
 
         var reasonBox = new TextBox();
         reasonBox.Bind(TextBox.TextProperty, new Binding("ReportReason"));
-        reasonBox.PlaceholderText = "What's wrong with it?";
+        reasonBox.Watermark = "What's wrong with it?";
         // Caps the typed reason at 500 characters; text set through the binding is not cut by this
         // limit.
         reasonBox.MaxLength = 500;
@@ -202,7 +197,7 @@ public partial class MainWindow : Window
 
         var status = new TextBlock();
         status.Classes.Add("muted");
-        status.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+        status.Bind(TextBlock.TextProperty, new Binding("Status"));
         status.TextWrapping = TextWrapping.Wrap;
         status.Margin = new Thickness(2, 0, 2, 0);
         content.Children.Add(status);

@@ -14,11 +14,10 @@ public partial class MainWindow : Window
     /// </summary>
     public MainWindow() => InitializeComponent();
 
-    public MainWindow(MainWindowViewModel vm, ILogger<MainWindow>? logger = null)
+    public MainWindow(MainViewModel vm, ILogger<MainWindow>? logger = null)
     {
         _logger = logger;
         InitializeComponent();
-        // Compiled bindings expect a MainWindowViewModel here.
         DataContext = vm;
     }
 }

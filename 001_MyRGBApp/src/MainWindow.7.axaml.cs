@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             // With no Grid.SetColumn call the icon box stays in column 0.
             grid.Children.Add(iconBox);
             var icon = new PathIcon();
-            icon.Bind(PathIcon.DataProperty, new Binding("IconData"));
+            icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
             iconBox.Child = icon;
 
             // Device details
@@ -57,31 +57,31 @@ public partial class MainWindow : Window
                 FontSize = 15,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            title.Bind(TextBlock.TextProperty, new Binding("HeaderTitle"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
             header.Children.Add(title);
 
             var badge = new Border();
             badge.Classes.Add("badge");
             header.Children.Add(badge);
             var badgeText = new TextBlock();
-            badgeText.Bind(TextBlock.TextProperty, new Binding("SafeBadgeText"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("TypeText"));
             badge.Child = badgeText;
 
             var battery = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             // The whole battery group, gauge and percent text, hides when the device has no
             // battery page, and the tooltip covers both.
-            battery.Bind(Visual.IsVisibleProperty, new Binding("HasBatteryPage"));
-            battery.Bind(ToolTip.TipProperty, new Binding("BatterySummary"));
+            battery.Bind(Visual.IsVisibleProperty, new Binding("HasBattery"));
+            battery.Bind(ToolTip.TipProperty, new Binding("BatteryTooltip"));
             header.Children.Add(battery);
 
             var gauge = new BatteryGauge();
             gauge.Bind(BatteryGauge.PercentProperty, new Binding("BatteryPercent"));
-            gauge.Bind(BatteryGauge.ChargingProperty, new Binding("BatteryCharging"));
+            gauge.Bind(BatteryGauge.ChargingProperty, new Binding("IsCharging"));
             gauge.VerticalAlignment = VerticalAlignment.Center;
             battery.Children.Add(gauge);
 
             var batteryText = new TextBlock();
-            batteryText.Bind(TextBlock.TextProperty, new Binding("BatteryPercentText"));
+            batteryText.Bind(TextBlock.TextProperty, new Binding("BatteryText"));
             batteryText.FontSize = 12;
             batteryText.VerticalAlignment = VerticalAlignment.Center;
             battery.Children.Add(batteryText);
@@ -106,9 +106,9 @@ public partial class MainWindow : Window
 
             var offers = new TextBlock();
             offers.Classes.Add("muted");
-            offers.Bind(TextBlock.TextProperty, new Binding("OffersSummary"));
+            offers.Bind(TextBlock.TextProperty, new Binding("SetupHint"));
             offers.TextWrapping = TextWrapping.Wrap;
-            offers.Bind(Visual.IsVisibleProperty, new Binding("HasOffers"));
+            offers.Bind(Visual.IsVisibleProperty, new Binding("NeedsSetup"));
             info.Children.Add(offers);
 
             var colors = new DeviceColorsBar();
@@ -118,19 +118,19 @@ public partial class MainWindow : Window
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
             });
-            colors.Bind(DeviceColorsBar.DeviceIdProperty, new Binding("DeviceId"));
+            colors.Bind(DeviceColorsBar.DeviceIdProperty, new Binding("Id"));
             colors.Height = 6;
             colors.HorizontalAlignment = HorizontalAlignment.Left;
             colors.Width = 320;
             colors.Margin = new Thickness(0, 2, 0, 0);
             // Shown only while StackHealthy is false; flashState below is shown only while it is
             // true, so one of the two is visible at a time.
-            colors.Bind(Visual.IsVisibleProperty, new Binding("!StackHealthy"));
+            colors.Bind(Visual.IsVisibleProperty, new Binding("Included"));
             info.Children.Add(colors);
 
             var zones = new ItemsControl();
-            zones.Bind(ItemsControl.ItemsSourceProperty, new Binding("ZoneSizesUi"));
-            zones.Bind(Visual.IsVisibleProperty, new Binding("HasZoneSizes"));
+            zones.Bind(ItemsControl.ItemsSourceProperty, new Binding("Zones"));
+            zones.Bind(Visual.IsVisibleProperty, new Binding("HasZones"));
             zones.Margin = new Thickness(0, 4, 0, 0);
             // The template ignores the item and the namespace scope and builds a fresh control per
             // zone; the ItemsControl sets each one's DataContext to its ZoneSizeViewModel.
@@ -145,17 +145,17 @@ public partial class MainWindow : Window
             var claim = new ToggleSwitch();
             // ToggleSwitch.IsChecked binds two-way by default, so flipping the switch writes back
             // to ClaimDevices.
-            claim.Bind(ToggleSwitch.IsCheckedProperty, new Binding("ClaimDevices"));
+            claim.Bind(ToggleSwitch.IsCheckedProperty, new Binding("Included"));
             claim.OnContent = "MyRGB controls it";
             claim.OffContent = "Left alone";
             actions.Children.Add(claim);
 
             var flash = new Button();
             flash.Classes.Add("ghost");
-            flash.Bind(Button.CommandProperty, new Binding("FlashDevicesCmd"));
+            flash.Bind(Button.CommandProperty, new Binding("FlashCommand"));
             // The button hides when HasInteractiveDevices is false, so FlashDevicesCmd can only be
             // invoked while it is true.
-            flash.Bind(Visual.IsVisibleProperty, new Binding("HasInteractiveDevices"));
+            flash.Bind(Visual.IsVisibleProperty, new Binding("CanFlash"));
             flash.HorizontalAlignment = HorizontalAlignment.Right;
             ToolTip.SetTip(flash, "Pulse this device white for a few seconds, so you can see which one it is");
             actions.Children.Add(flash);
@@ -172,18 +172,18 @@ public partial class MainWindow : Window
                 Spacing = 6,
                 HorizontalAlignment = HorizontalAlignment.Right,
             };
-            flashState.Bind(Visual.IsVisibleProperty, new Binding("StackHealthy"));
+            flashState.Bind(Visual.IsVisibleProperty, new Binding("!Included"));
             actions.Children.Add(flashState);
 
             var dot = new Ellipse { Width = 7, Height = 7 };
             // The dot takes its colour from FlashAccent, so it changes together with FlashStatus.
-            dot.Bind(Shape.FillProperty, new Binding("FlashAccent"));
+            dot.Bind(Shape.FillProperty, new Binding("StatusBrush"));
             dot.VerticalAlignment = VerticalAlignment.Center;
             flashState.Children.Add(dot);
 
             var flashStatus = new TextBlock();
             flashStatus.Classes.Add("muted");
-            flashStatus.Bind(TextBlock.TextProperty, new Binding("FlashStatus"));
+            flashStatus.Bind(TextBlock.TextProperty, new Binding("StatusText"));
             flashState.Children.Add(flashStatus);
 
             return card;

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 9, 0)
         };
         // These bindings set no source, so they read from whatever DataContext the card inherits.
-        statusDot.Bind(Shape.FillProperty, new Binding("StatusBrush"));
+        statusDot.Bind(Shape.FillProperty, new Binding("Accent"));
         header.Children.Add(statusDot);
 
         var titles = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         var history = new Sparkline { Height = 64 };
         history.Bind(Sparkline.ValuesProperty, new Binding("History"));
         history.Bind(Sparkline.ColorProperty, new Binding("Color"));
-        history.Bind(Sparkline.MaximumProperty, new Binding("Maximum"));
+        history.Bind(Sparkline.MaximumProperty, new Binding("Max"));
         content.Children.Add(history);
 
         var lines = new ItemsControl

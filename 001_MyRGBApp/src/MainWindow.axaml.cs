@@ -5,9 +5,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MyRGB.App.Infrastructure;
-using MyRGB.App.Modules;
-using MyRGB.App.Pages;
 
 namespace MyRGB.App;
 
@@ -26,35 +23,6 @@ public partial class MainWindow : Window
     /// </summary>
     internal static readonly ITemplate<Panel?> WrapItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
 
-    public MainWindow()
-    {
-        // Builds the markup first, so it exists before DataContext is set below.
-        InitializeComponent();
-
-        // The order of this array becomes the order of Items.
-        var shell = new ShellViewModel(new INavigationService[]
-        {
-            new DashboardModule(),
-            new EffectsModule(),
-            new PresetsModule(),
-            new ProfilesModule(),
-            new BatteryModule(),
-            new AudioModule(),
-            new TemperatureModule(),
-            new CloudModule(),
-            new AnalyticsModule(),
-            new ExtensionsModule(),
-            new PluginsModule(),
-            new ThemesModule(),
-            new ProviderSetupModule(),
-            new SettingsModule(),
-            new DiagnosticsModule(),
-            new AboutModule(),
-        });
-
-        DataContext = shell;
-    }
-
     private static Control BuildAlert()
     {
         var border = new Border();
@@ -72,7 +40,7 @@ public partial class MainWindow : Window
         grid.Children.Add(icon);
         // These bind by name to the alert's data context. The template ignores its item argument.
         icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
-        icon.Bind(TemplatedControl.ForegroundProperty, new Binding("IconBrush"));
+        icon.Bind(TemplatedControl.ForegroundProperty, new Binding("Accent"));
         icon.Width = 16;
         icon.Height = 16;
         icon.Margin = new Thickness(0, 0, 12, 0);
@@ -82,45 +50,19 @@ public partial class MainWindow : Window
         grid.Children.Add(message);
         Grid.SetColumn(message, 1);
         message.Classes.Add("body");
-        message.Bind(TextBlock.TextProperty, new Binding("Message"));
+        message.Bind(TextBlock.TextProperty, new Binding("Text"));
         message.VerticalAlignment = VerticalAlignment.Center;
 
         var action = new Button();
         grid.Children.Add(action);
         Grid.SetColumn(action, 2);
         action.Classes.Add("ghost");
-        action.Bind(ContentControl.ContentProperty, new Binding("ActionText"));
-        action.Bind(Button.CommandProperty, new Binding("ActionCommand"));
+        action.Bind(ContentControl.ContentProperty, new Binding("ActionLabel"));
+        action.Bind(Button.CommandProperty, new Binding("Action"));
         // Hidden when HasAction is false, so the Auto column stays empty.
         action.Bind(Visual.IsVisibleProperty, new Binding("HasAction"));
         action.Margin = new Thickness(12, 0, 0, 0);
 
         return border;
-    }
-}
-
-/// <summary>
-/// Shell view model managing navigation and page presentation.
-/// </summary>
-public sealed class ShellViewModel : ObservableObject
-{
-    private readonly NavigationService _navigation;
-
-    public IReadOnlyList<INavigationService> Items { get; }
-    public IViewModel? CurrentPage => _navigation.CurrentPage;
-
-    public ShellViewModel(IEnumerable<INavigationService> modules)
-    {
-        // A List argument is kept rather than copied. The array from MainWindow gets copied by
-        // ToList.
-        var list = modules as List<INavigationService> ?? modules.ToList();
-        Items = list;
-        _navigation = new NavigationService(list, initialPage: PageId.Dashboard);
-        // CurrentPage reads through to the navigation service, so its change is raised here by
-        // hand.
-        _navigation.PageChanged += page =>
-        {
-            OnPropertyChanged(nameof(CurrentPage));
-        };
     }
 }

@@ -61,13 +61,13 @@ namespace MyRGB.App
 
                 var hex = new TextBlock();
                 grid.Children.Add(hex);
-                hex.Bind(TextBlock.TextProperty, new Binding("BodyColorHex"));
+                hex.Bind(TextBlock.TextProperty, new Binding("Label"));
                 hex.VerticalAlignment = VerticalAlignment.Center;
 
                 var picker = new ColorPicker();
                 grid.Children.Add(picker);
                 Grid.SetColumn(picker, 1);
-                picker.Bind(ColorView.ColorProperty, new Binding("BodyColor"));
+                picker.Bind(ColorView.ColorProperty, new Binding("Color"));
                 picker.IsAlphaVisible = false;
 
                 return grid;
@@ -90,12 +90,12 @@ namespace MyRGB.App
 
                 var label = new TextBlock();
                 grid.Children.Add(label);
-                label.Bind(TextBlock.TextProperty, new Binding("BodyColorHex"));
+                label.Bind(TextBlock.TextProperty, new Binding("Label"));
 
                 var accent = new TextBlock();
                 grid.Children.Add(accent);
                 Grid.SetColumn(accent, 1);
-                accent.Bind(TextBlock.TextProperty, new Binding("AccentColorHex"));
+                accent.Bind(TextBlock.TextProperty, new Binding("Text"));
                 var mono = new StaticResourceExtension("BrandMono").ProvideValue(p);
                 if (mono is FontFamily family)
                     accent.FontFamily = family;
@@ -108,12 +108,12 @@ namespace MyRGB.App
                 grid.Children.Add(slider);
                 Grid.SetRow(slider, 1);
                 Grid.SetColumnSpan(slider, 2);
-                slider.Bind(Avalonia.Controls.Primitives.RangeBase.MinimumProperty, new Binding("BrightnessMinimum"));
-                slider.Bind(Avalonia.Controls.Primitives.RangeBase.MaximumProperty, new Binding("BrightnessMaximum"));
-                slider.Bind(Avalonia.Controls.Primitives.RangeBase.SmallChangeProperty, new Binding("BrightnessAdjustStep"));
-                slider.Bind(Slider.TickFrequencyProperty, new Binding("BrightnessAdjustStep"));
+                slider.Bind(Avalonia.Controls.Primitives.RangeBase.MinimumProperty, new Binding("Min"));
+                slider.Bind(Avalonia.Controls.Primitives.RangeBase.MaximumProperty, new Binding("Max"));
+                slider.Bind(Avalonia.Controls.Primitives.RangeBase.SmallChangeProperty, new Binding("Step"));
+                slider.Bind(Slider.TickFrequencyProperty, new Binding("Step"));
                 slider.IsSnapToTickEnabled = true;
-                slider.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Binding("Brightness"));
+                slider.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Binding("Number"));
 
                 return grid;
             }

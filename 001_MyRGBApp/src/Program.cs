@@ -47,7 +47,7 @@ internal class Program
         }
 
         // The non-elevated instance serves the handover event for its entire lifetime.
-        if (!IsElevated)
+        if (!IsElevated && OperatingSystem.IsWindows())
             Handover = new EventWaitHandle(false, EventResetMode.AutoReset, HandoverName);
 
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);

@@ -78,7 +78,7 @@ public sealed partial class SharedPresetViewModel : ObservableObject
         await _owner.Report(this, string.IsNullOrWhiteSpace(ReportReason) ? "Inappropriate" : ReportReason);
     }
 
-    private static IBrush MakeBrush(IReadOnlyList<string> hex)
+    internal static IBrush MakeBrush(IReadOnlyList<string> hex)
     {
         // A swatch entry that fails to parse becomes black rather than being dropped, so the stops
         // keep their positions relative to the other colours.

@@ -32,6 +32,7 @@ public sealed partial class MainViewModel : ObservableObject
     public ObservableCollection<DeviceRowViewModel> Devices { get; } = new();
     public ObservableCollection<BatteryOnlyViewModel> OtherBatteries { get; } = new();
     public ObservableCollection<AlertViewModel> Alerts { get; } = new();
+    public ObservableCollection<DockTileViewModel> DockItems { get; } = new();
 
     [ObservableProperty] private int _selectedTab;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ActiveHasEffect))]
@@ -82,6 +83,7 @@ public sealed partial class MainViewModel : ObservableObject
         host.Batteries.Changed += (_, _) => Dispatcher.UIThread.Post(ApplyBatteries);
         Vendors.Updated += RefreshAlerts;
         host.Sensors.Updated += () => Dispatcher.UIThread.Post(RefreshSensors);
+        host.Layout.Changed += (_, _) => Dispatcher.UIThread.Post(RefreshLayout);
         // Presets load before devices, and both load before SyncState, because SyncState marks the
         // active card among the loaded Presets and RefreshAlerts reads the Devices rows.
         RefreshPresets();
@@ -423,6 +425,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         Studio.SetDevices(devices.Select(d => (d.Id, names[d.Id])));
+        RefreshLayout();
         // Devices that are excluded or still need setup don't count as lit. This gives text such
         // as "lighting 3 of your 5 devices".
         var included = Devices.Count(d => d.Included && !d.NeedsSetup);
@@ -437,6 +440,23 @@ public sealed partial class MainViewModel : ObservableObject
         // The vendor check is repeated only after a first check has finished, so a device change
         // doesn't trigger an early second check at startup.
         if (Vendors.CheckedOnce) Vendors.Check();
+    }
+
+    /// <summary>The virtual dock: each device where the layout places it, tinted while MyRGB lights it.</summary>
+    private void RefreshLayout()
+    {
+        DockItems.Clear();
+        var names = DeviceNames.Unique(_host.Devices.Devices);
+        foreach (var device in _host.Devices.Devices)
+        {
+            var place = _host.Layout.GetOrCreate(device);
+            var lit = Devices.FirstOrDefault(d => d.Id == device.Id)?.Included ?? false;
+            var tint = new SolidColorBrush(lit ? Color.FromRgb(34, 211, 238) : Color.FromRgb(107, 119, 144));
+            DockItems.Add(new DockTileViewModel(names[device.Id],
+                place.X * DockTileViewModel.CanvasWidth, place.Y * DockTileViewModel.CanvasHeight,
+                System.Math.Max(24, place.Width * DockTileViewModel.CanvasWidth), System.Math.Max(24, place.Height * DockTileViewModel.CanvasHeight),
+                new SolidColorBrush(tint.Color, 0.14), tint, new RelayCommand(() => _host.Lights.Flash(device.Id))));
+        }
     }
 
     /// <summary>How devices are ordered: keyboards, mice and headsets first, then other lights,

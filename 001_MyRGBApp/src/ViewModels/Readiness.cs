@@ -1,5 +1,4 @@
 using Avalonia.Media;
-using MyRGB.App.Themes;
 
 namespace MyRGB.App.ViewModels;
 

@@ -24,7 +24,7 @@ public sealed partial class MetricLine(string label) : ObservableObject
 /// One reading and the card that carries it: a title, a lookup key, an accent colour, the value
 /// that fills the card, and any number of labelled rows.
 /// </summary>
-public sealed partial class MetricCard(string title, string key, Color color, double max, params string[] lines)
+public sealed partial class MetricCard(string title, string key, Color color, double max = 100, params string[] lineNames)
     : ObservableObject
 {
     public string Title { get; } = title;
@@ -37,7 +37,7 @@ public sealed partial class MetricCard(string title, string key, Color color, do
     /// One row per label, in the order given; labels should be unique since Line takes the first
     /// match.
     /// </summary>
-    public IReadOnlyList<MetricLine> Lines { get; } = lines.Select(l => new MetricLine(l)).ToArray();
+    public IReadOnlyList<MetricLine> Lines { get; } = lineNames.Select(l => new MetricLine(l)).ToArray();
 
     /// <summary>
     /// Throws when no row has that label, as First does on no match.
