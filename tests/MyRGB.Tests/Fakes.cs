@@ -37,3 +37,7 @@ sealed class FakeProvider(string id, int priority, params IRgbDevice[] devices) 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     public void Changed() => DevicesChanged?.Invoke(this, EventArgs.Empty);
 }
+
+/// <summary>The audio and sensor feeds are process-wide, so the tests that read them run alone.</summary>
+[CollectionDefinition("Audio feed", DisableParallelization = true)]
+public sealed class AudioFeedCollection;
