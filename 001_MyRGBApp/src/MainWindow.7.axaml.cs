@@ -94,15 +94,15 @@ public partial class MainWindow : Window
             var inlines = summary.Inlines!;
             // The three summaries are separate bound runs, so each updates on its own without
             // rebuilding the line.
-            inlines.Add(BoundRun("DeviceSummary"));
+            inlines.Add(BoundRun("Subtitle"));
             inlines.Add(" ");
             inlines.Add(new Run(" · "));
             inlines.Add(" ");
-            inlines.Add(BoundRun("BackendsSummary"));
+            inlines.Add(BoundRun("ProviderText"));
             inlines.Add(" ");
             inlines.Add(new Run(" · "));
             inlines.Add(" ");
-            inlines.Add(BoundRun("RunningSummary"));
+            inlines.Add(BoundRun("StatusText"));
 
             var offers = new TextBlock();
             offers.Classes.Add("muted");

@@ -1,0 +1,92 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Logging;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using MyRGB.App;
+using MyRGB.App.Services;
+using MyRGB.App.ViewModels;
+using OpenRgbStub;
+using MyRGB.Providers.OpenRgb;
+
+[assembly: AvaloniaTestApplication(typeof(MyRGB.Tests.TestAppBuilder))]
+
+namespace MyRGB.Tests;
+
+public class TestAppBuilder
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<MyRGB.App.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
+
+/// <summary>Keeps every binding and property warning the window raises.</summary>
+sealed class BindingErrors : ILogSink
+{
+    public readonly List<string> Seen = [];
+    public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning;
+    public void Log(LogEventLevel level, string area, object? source, string messageTemplate) => Add(area, messageTemplate, []);
+    public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] values) => Add(area, messageTemplate, values);
+    private void Add(string area, string template, object?[] values)
+    {
+        lock (Seen) Seen.Add($"{area}: {template} {string.Join(", ", values)}");
+    }
+}
+
+[Collection("Api")]
+public class WindowTests
+{
+    [AvaloniaFact]
+    public async Task Main_window_shows_every_tab_and_the_tour_without_binding_errors()
+    {
+        var dir = Directory.CreateTempSubdirectory("myrgb-window-").FullName;
+        using var server = new StubServer(0);
+        var host = new AppHost(AppHostTests.Options(dir, false, new OpenRgbProvider(new OpenRgbOptions { Port = server.Port })));
+        await host.StartAsync();
+        var errors = new BindingErrors();
+        Logger.Sink = errors;
+        var vm = new MainViewModel(host);
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        try
+        {
+            for (var tab = 0; tab <= MainViewModel.SettingsTab; tab++)
+            {
+                vm.SelectedTab = tab;
+                Dispatcher.UIThread.RunJobs();
+                window.CaptureRenderedFrame()?.Save(Path.Combine(dir, $"tab{tab}.png"));
+            }
+            Assert.Equal(2, vm.Devices.Count);
+            Assert.Equal(2, vm.DockItems.Count);
+
+            // A preset card plays its preset; a Studio edit and a zone size reach the OpenRGB server.
+            vm.Presets.Single(p => p.Id == "arctic-white").ApplyCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("Arctic White", vm.ActivePresetName);
+            vm.EditPreset("arctic-white");
+            vm.Studio.Parameters.OfType<ColorParameterViewModel>().Single().Value = "#FF0000";
+            Assert.True(CoreTests.WaitFor(() => { Dispatcher.UIThread.RunJobs(); return server.Frames.TryGetValue(1, out var f) && f[0].SequenceEqual(new byte[] { 255, 0, 0 }); }));
+            var zone = vm.Devices.Single(d => d.Name == "Stub LED Strip").Zones.Single();
+            zone.LedCount = 12;
+            await zone.ApplyCommand.ExecuteAsync(null);
+            Assert.True(CoreTests.WaitFor(() => { Dispatcher.UIThread.RunJobs(); return server.Controllers[0].Zones[0].Count == 12; }));
+
+            // The tour opens on first start and runs to its end.
+            Assert.True(vm.ShowWelcome);
+            while (vm.Welcome is { } tour)
+            {
+                tour.NextCommand.Execute(null);
+                Dispatcher.UIThread.RunJobs();
+                window.CaptureRenderedFrame();
+            }
+            Assert.True(host.Settings.HasSeenWelcome);
+            Assert.True(errors.Seen.Count == 0, string.Join("\n", errors.Seen.Distinct()));
+        }
+        finally
+        {
+            Logger.Sink = null;
+            window.AllowClose = true;
+            window.Close();
+            host.Shutdown();
+        }
+    }
+}
