@@ -25,7 +25,12 @@ sealed class StreamDeckConnection(int port, string uuid, string registerEvent) :
         while (_socket.State == WebSocketState.Open)
         {
             var result = await _socket.ReceiveAsync(buffer, ct);
-            if (result.MessageType == WebSocketMessageType.Close) break;
+            if (result.MessageType == WebSocketMessageType.Close)
+            {
+                // Answering the close completes the handshake, so the other side isn't left waiting.
+                await _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", ct);
+                break;
+            }
             message.Write(buffer, 0, result.Count);
             if (!result.EndOfMessage) continue;
             var text = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
@@ -59,8 +64,10 @@ sealed class StreamDeckConnection(int port, string uuid, string registerEvent) :
     {
         if (_socket.State == WebSocketState.Open)
         {
-            try { await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None); }
-            catch (WebSocketException) { }
+            // Stream Deck gets two seconds to answer; a peer that never does can't hold the exit.
+            using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+            try { await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", wait.Token); }
+            catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
         }
         _socket.Dispose();
     }
