@@ -138,6 +138,8 @@ public sealed partial class MainViewModel : ObservableObject
         // Community content is fetched the first time its tab opens, not at startup.
         if (value == CommunityTab && !Community.LoadedOnce) Community.Load();
         if (value is MonitoringTab or CoolingTab) RefreshSensors();
+        // The API starts after the window, so its address is read again when Settings opens.
+        if (value == SettingsTab) OnPropertyChanged(nameof(ApiUrl));
         if (value == StudioTab && !Studio.HasLoaded)
         {
             var active = _host.Engine.ActivePreset;
