@@ -143,9 +143,11 @@ public sealed class AppHost
         if (Settings.SyncPresets) ScheduleSync(TimeSpan.Zero);
     }
 
-    /// <summary>Keyboard keys and dials drive brightness and presets.</summary>
     private readonly HashSet<IDeviceCommands> _watched = [];
 
+    /// <summary>
+    /// Keyboard keys and dials drive brightness and presets; each device is hooked once.
+    /// </summary>
     private void WatchCommands()
     {
         foreach (var device in Devices.Devices.OfType<IDeviceCommands>())
