@@ -80,6 +80,8 @@ public class WindowTests
             }
             Assert.True(host.Settings.HasSeenWelcome);
             Assert.True(errors.Seen.Count == 0, string.Join("\n", errors.Seen.Distinct()));
+            // The live colour bars read the engine's frames on its own thread without failing.
+            Assert.DoesNotContain("listener failed", File.ReadAllText(host.LogFile.FilePath));
         }
         finally
         {
