@@ -42,11 +42,11 @@ public sealed class SensorPipeClient : ISensorSource
     {
         var response = Call(new SensorPipe.Request("read"));
         if (response is null) return [];
-        var fans = (response.Fans ?? []).Select(f => new PipeFan(this, f)).ToList();
+        var fans = response.Fans ?? [];
         // Same ids keep the same instances, as the in-process source does.
         if (fans.Select(f => f.Id).SequenceEqual(_fans.Select(f => f.Id)))
-            for (var i = 0; i < fans.Count; i++) _fans[i].Dto = fans[i].Dto;
-        else _fans = fans;
+            for (var i = 0; i < fans.Count; i++) _fans[i].Dto = fans[i];
+        else _fans = fans.Select(f => new PipeFan(this, f)).ToList();
         return (response.Readings ?? []).Select(r => new SensorReading(r.Id, r.Category, r.Hardware, r.Name, r.Kind, r.Value, r.Key)).ToList();
     }
 

@@ -19,9 +19,7 @@ public sealed class UpdateFeed(Uri feed, HttpClient? http = null)
 
     public static UpdateFeed? Load()
     {
-        var url = Environment.GetEnvironmentVariable("MYRGB_UPDATE_FEED")
-            ?? typeof(UpdateFeed).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
-                .OfType<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "UpdateFeed")?.Value;
+        var url = BuildSetting.Read("MYRGB_UPDATE_FEED", "UpdateFeed");
         return Uri.TryCreate(url, UriKind.Absolute, out var uri) ? new UpdateFeed(uri) : null;
     }
 

@@ -448,13 +448,13 @@ public sealed partial class MainViewModel : ObservableObject
     private void RefreshLayout()
     {
         DockItems.Clear();
-        var names = DeviceNames.Unique(_host.Devices.Devices);
         foreach (var device in _host.Devices.Devices)
         {
             var place = _host.Layout.GetOrCreate(device);
-            var lit = Devices.FirstOrDefault(d => d.Id == device.Id)?.Included ?? false;
-            var tint = new SolidColorBrush(lit ? Color.FromRgb(34, 211, 238) : Color.FromRgb(107, 119, 144));
-            DockItems.Add(new DockTileViewModel(names[device.Id],
+            // The device rows already hold each device's unique name and whether it is lit.
+            var row = Devices.FirstOrDefault(d => d.Id == device.Id);
+            var tint = new SolidColorBrush(row?.Included == true ? Color.FromRgb(34, 211, 238) : Color.FromRgb(107, 119, 144));
+            DockItems.Add(new DockTileViewModel(row?.Name ?? device.Name,
                 place.X * DockTileViewModel.CanvasWidth, place.Y * DockTileViewModel.CanvasHeight,
                 System.Math.Max(24, place.Width * DockTileViewModel.CanvasWidth), System.Math.Max(24, place.Height * DockTileViewModel.CanvasHeight),
                 new SolidColorBrush(tint.Color, 0.14), tint, new RelayCommand(() => _host.Lights.Flash(device.Id))));
