@@ -186,8 +186,8 @@ public sealed class AudioListener : IDisposable
         lock (_gate)
         {
             // The analyzer is shared with the timer's silence feed, so pushes are serialised under
-            // _gate.
-            if (_analyzer is not null && _analyzer.Push(_mono.AsSpan(0, frames)))
+            // _gate. A block already under way when its capture was detached is dropped.
+            if (ReferenceEquals(_capture, src) && _analyzer is not null && _analyzer.Push(_mono.AsSpan(0, frames)))
                 AudioFeed.Publish(_analyzer.Frame);
         }
     }
