@@ -19,9 +19,7 @@ internal sealed class FireEffect : Effect
             var b = EffectMath.Hash(i * 7919 + step + 1);
             var flicker = a + (b - a) * blend;
             var heat = Math.Clamp(0.35 + 0.65 * leds[i].LocalY + (flicker - 0.5) * 0.6, 0, 1);
-            output[i] = heat < 0.5
-                ? Rgb.Lerp(new Rgb(40, 0, 0), new Rgb(255, 60, 0), heat * 2)
-                : Rgb.Lerp(new Rgb(255, 60, 0), new Rgb(255, 200, 40), heat * 2 - 1);
+            output[i] = VisualizerEffect.Gradient(heat, new Rgb(40, 0, 0), new Rgb(255, 60, 0), new Rgb(255, 200, 40));
         }
     }
 }

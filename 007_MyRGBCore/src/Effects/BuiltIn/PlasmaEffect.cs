@@ -28,8 +28,7 @@ internal sealed class PlasmaEffect : Effect
         {
             double x = leds[i].X * 8, y = leds[i].Y * 8;
             var v = Math.Sin(x + t) + Math.Sin(y - t * 0.7) + Math.Sin((x + y) * 0.7 + t * 1.3) + Math.Sin(Math.Sqrt(x * x + y * y) - t);
-            var f = (v + 4) / 8;
-            output[i] = f < 0.5 ? Rgb.Lerp(palette[0], palette[1], f * 2) : Rgb.Lerp(palette[1], palette[2], f * 2 - 1);
+            output[i] = VisualizerEffect.Gradient((v + 4) / 8, palette[0], palette[1], palette[2]);
         }
     }
 }

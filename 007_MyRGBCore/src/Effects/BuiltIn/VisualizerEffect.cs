@@ -104,7 +104,7 @@ internal sealed class VisualizerEffect : Effect
     /// Up at 0.5 gives exactly the mid colour. Each half of the range is scaled to a full 0 to 1
     /// blend.
     /// </summary>
-    private static Rgb Gradient(double up, Rgb low, Rgb mid, Rgb high) =>
+    internal static Rgb Gradient(double up, Rgb low, Rgb mid, Rgb high) =>
         up < 0.5 ? Rgb.Lerp(low, mid, up * 2) : Rgb.Lerp(mid, high, (up - 0.5) * 2);
 
     /// <summary>
