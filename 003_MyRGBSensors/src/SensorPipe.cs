@@ -75,7 +75,7 @@ public static class SensorPipe
         public List<FanDto>? Fans { get; set; }
     }
 
-    internal static Request? ReadFrame(PipeStream pipe, CancellationToken ct)
+    internal static T? ReadFrame<T>(PipeStream pipe, CancellationToken ct) where T : class
     {
         var header = new byte[4];
         // A null return means the pipe closed before the whole header arrived. That is a clean
@@ -91,7 +91,7 @@ public static class SensorPipe
         if (!ReadExactly(pipe, body, ct)) return null;
         // The body must be a JSON object. Invalid JSON throws JsonException rather than returning
         // null.
-        return JsonSerializer.Deserialize<Request>(body, Json);
+        return JsonSerializer.Deserialize<T>(body, Json);
     }
 
     internal static void WriteFrame<T>(PipeStream pipe, T payload, CancellationToken ct = default)

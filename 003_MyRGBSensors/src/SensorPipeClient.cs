@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.IO.Pipes;
 using System.Text.Json;
 using MyRGB.Core.Sensors;
@@ -58,14 +57,12 @@ public sealed class SensorPipeClient : ISensorSource
             try
             {
                 SensorPipe.WriteFrame(_pipe, request);
-                var header = new byte[4];
-                _pipe.ReadExactly(header);
-                var body = new byte[BinaryPrimitives.ReadInt32LittleEndian(header)];
-                _pipe.ReadExactly(body);
-                var response = JsonSerializer.Deserialize<SensorPipe.Response>(body, SensorPipe.Json);
+                // Null: the helper closed the pipe.
+                var response = SensorPipe.ReadFrame<SensorPipe.Response>(_pipe, default);
+                if (response is null) Connected = false;
                 return response is { Ok: true } ? response : null;
             }
-            catch (Exception ex) when (ex is IOException or JsonException or EndOfStreamException or ObjectDisposedException or OverflowException)
+            catch (Exception ex) when (ex is IOException or JsonException or ObjectDisposedException)
             {
                 Connected = false;
                 return null;

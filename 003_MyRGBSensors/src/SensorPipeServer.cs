@@ -59,7 +59,7 @@ public sealed class SensorPipeServer(ISensorSource source, string pipeNamePrefix
                 while (!_cts.IsCancellationRequested && pipe.IsConnected)
                 {
                     SensorPipe.Request? request;
-                    try { request = SensorPipe.ReadFrame(pipe, _cts.Token); }
+                    try { request = SensorPipe.ReadFrame<SensorPipe.Request>(pipe, _cts.Token); }
                     catch (JsonException ex)
                     {
                         // The frame was whole, so the stream is still in step: refuse it and go on.
