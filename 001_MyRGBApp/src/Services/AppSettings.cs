@@ -49,8 +49,6 @@ public sealed class SettingsStore(string dataDirectory)
         Converters = { new JsonStringEnumConverter() },
     };
 
-    private readonly object _gate = new();
-
     public string FilePath { get; } = Path.Combine(dataDirectory, "settings.json");
 
     /// <summary>Defaults when the file is missing or unreadable.</summary>
@@ -66,15 +64,15 @@ public sealed class SettingsStore(string dataDirectory)
         }
     }
 
-    /// <summary>Writes through a temporary file, so a crash mid-write keeps the previous settings.</summary>
+    /// <summary>
+    /// Writes through a temporary file, so a crash mid-write keeps the previous settings. The caller
+    /// serialises saves.
+    /// </summary>
     public void Save(AppSettings settings)
     {
-        lock (_gate)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            var temp = FilePath + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
-            File.Move(temp, FilePath, overwrite: true);
-        }
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        var temp = FilePath + ".tmp";
+        File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
+        File.Move(temp, FilePath, overwrite: true);
     }
 }
