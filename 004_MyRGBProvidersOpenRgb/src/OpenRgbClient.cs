@@ -243,6 +243,9 @@ internal sealed class OpenRgbClient : IAsyncDisposable
                     queue.Dequeue().TrySetException(new IOException("OpenRGB connection closed.", error));
         }
 
+        // The loop is over, so the socket goes first: Disconnected's handlers see Connected false.
+        _tcp.Close();
+
         // Disconnected is only raised for losses not caused by DisposeAsync.
         if (!_cts.IsCancellationRequested)
             Disconnected?.Invoke(error);

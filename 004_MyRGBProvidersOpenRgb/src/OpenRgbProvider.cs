@@ -76,7 +76,7 @@ public sealed class OpenRgbProvider : IDeviceProvider
         finally { _gate.Release(); }
     }
 
-    /// <summary>Connects; when nothing answers and a path is set, starts OpenRGB once and retries for ten seconds.</summary>
+    /// <summary>Connects; when nothing answers and AutoStart is on, launches OpenRGB once and retries for ten seconds.</summary>
     private async Task<OpenRgbClient?> ConnectAsync(CancellationToken ct)
     {
         var deadline = DateTime.UtcNow;
@@ -90,12 +90,10 @@ public sealed class OpenRgbProvider : IDeviceProvider
             }
             catch (Exception ex) when (ex is SocketException or IOException || ex is OperationCanceledException && !ct.IsCancellationRequested)
             {
-                if (!_launched && _options.AutoStart && File.Exists(_options.ExecutablePath))
+                if (!_launched && _options.AutoStart)
                 {
                     _launched = true;
-                    _log.LogInformation("Starting {Path}", _options.ExecutablePath);
-                    Process.Start(new ProcessStartInfo(_options.ExecutablePath, ["--server", "--server-port", _options.Port.ToString()]) { UseShellExecute = false });
-                    deadline = DateTime.UtcNow.AddSeconds(10);
+                    if (Launch()) deadline = DateTime.UtcNow.AddSeconds(10);
                 }
                 if (DateTime.UtcNow >= deadline)
                 {
@@ -104,6 +102,38 @@ public sealed class OpenRgbProvider : IDeviceProvider
                 }
                 await Task.Delay(500, ct);
             }
+        }
+    }
+
+    /// <summary>
+    /// On Windows runs the scheduled task (made with administrator rights, so OpenRGB reaches SMBus
+    /// devices); where that fails, starts OpenRGB from ExecutablePath or its standard location.
+    /// </summary>
+    private bool Launch()
+    {
+        try
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                using var task = Process.Start(new ProcessStartInfo("schtasks", ["/Run", "/TN", _options.LaunchTask]) { UseShellExecute = false, CreateNoWindow = true })!;
+                task.WaitForExit(5000);
+                if (task.HasExited && task.ExitCode == 0)
+                {
+                    _log.LogInformation("Started OpenRGB through the task {Task}", _options.LaunchTask);
+                    return true;
+                }
+            }
+            var path = _options.ExecutablePath ?? (OperatingSystem.IsWindows()
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "OpenRGB", "OpenRGB.exe")
+                : "openrgb");
+            _log.LogInformation("Starting {Path}", path);
+            Process.Start(new ProcessStartInfo(path, ["--server", "--server-port", _options.Port.ToString()]) { UseShellExecute = false })?.Dispose();
+            return true;
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            _log.LogInformation("OpenRGB could not be started: {Reason}", ex.Message);
+            return false;
         }
     }
 

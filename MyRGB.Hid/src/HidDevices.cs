@@ -43,10 +43,10 @@ public static partial class HidDevices
     }
 
     /// <summary>The USB interface number: "mi_02" in a Windows path, "1-4:1.2/" in a Linux sysfs path.</summary>
-    private static int? InterfaceNumber(string devicePath)
+    internal static int? InterfaceNumber(string devicePath)
     {
         var m = OperatingSystem.IsWindows() ? WindowsInterface().Match(devicePath) : LinuxInterface().Match(devicePath);
-        return m.Success ? Convert.ToInt32(m.Groups[1].Value, 16) : null;
+        return m.Success ? Convert.ToInt32(m.Groups[1].Value, OperatingSystem.IsWindows() ? 16 : 10) : null;
     }
 
     /// <summary>A stream of input and output reports; one report per read, report ID first.</summary>
@@ -78,6 +78,6 @@ public static partial class HidDevices
     private static partial Regex Fragment();
     [GeneratedRegex("mi_([0-9a-f]{2})", RegexOptions.IgnoreCase)]
     private static partial Regex WindowsInterface();
-    [GeneratedRegex(@":\d+\.(\d+)/")]
+    [GeneratedRegex(@"/\d+-[\d.]+:\d+\.(\d+)/")]
     private static partial Regex LinuxInterface();
 }

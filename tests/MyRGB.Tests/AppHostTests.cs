@@ -102,6 +102,14 @@ public class AppHostTests : IDisposable
         var again = new AppHost(Options(_dir, false, new OpenRgbProvider(new OpenRgbOptions { Port = server.Port })));
         await again.StartAsync();
         Assert.True(CoreTests.WaitFor(() => server.Controllers[0].Zones[0].Count == 20));
+
+        // OpenRGB going away is noticed; back again (at its default sizes), a rescan restores them.
+        server.Dispose();
+        var openRgb = again.Devices.Providers[0];
+        Assert.True(CoreTests.WaitFor(() => again.Devices.Devices.Count == 0 && openRgb.StatusMessage.Contains("isn't running")));
+        using var restarted = new StubServer(server.Port);
+        await again.Devices.RefreshAsync();
+        Assert.True(CoreTests.WaitFor(() => restarted.Controllers[0].Zones[0].Count == 20));
         again.Shutdown();
     }
 

@@ -50,6 +50,13 @@ public class HidProtocolTests
     }
 
     [Fact]
+    public void A_linux_device_path_gives_the_USB_interface_number_not_the_PCI_function()
+    {
+        Assert.Equal(2, HidDevices.InterfaceNumber("/sys/devices/pci0000:00/0000:00:14.0/usb1/1-4/1-4:1.2/0003:1B1C:1B2D.0005/hidraw/hidraw3"));
+        Assert.Equal(3, HidDevices.InterfaceNumber("/sys/devices/pci0000:00/0000:00:14.0/usb1/1-4/1-4.1/1-4.1:1.3/0003:1B1C:1B2D.0006/hidraw/hidraw4"));
+    }
+
+    [Fact]
     public void Razer_reports_carry_their_checksum_and_replies_must_echo_the_command()
     {
         var report = RazerReport.Build(0x1F, 0x07, 0x80, 2);

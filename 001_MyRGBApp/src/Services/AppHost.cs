@@ -99,17 +99,12 @@ public sealed class AppHost
     public async Task StartAsync()
     {
         var log = Logs.CreateLogger<AppHost>();
-        Devices.DevicesChanged += (_, _) => WatchCommands();
-        await Devices.RefreshAsync();
-        foreach (var size in Settings.ZoneSizes.ToList())
+        Devices.DevicesChanged += async (_, _) =>
         {
-            if (Devices.Devices.FirstOrDefault(d => d.Id == size.DeviceId) is IResizableDevice device
-                && device.ResizableZones.FirstOrDefault(z => z.Name == size.Zone) is { } zone && zone.LedCount != size.LedCount)
-            {
-                try { await device.ResizeZoneAsync(size.Zone, size.LedCount); }
-                catch (Exception ex) when (ex is IOException or ArgumentException) { log.LogWarning(ex, "Restoring the size of {Zone} failed", size.Zone); }
-            }
-        }
+            WatchCommands();
+            await RestoreZoneSizesAsync(log);
+        };
+        await Devices.RefreshAsync();
         Engine.ExcludedDevices = Settings.ExcludedDevices.ToHashSet();
         Lights.Preview(Presets.Find(Settings.ActivePresetId ?? "") ?? Presets.BuiltIns[0]);
         Engine.Start();
@@ -141,6 +136,23 @@ public sealed class AppHost
         Layout.Changed += (_, _) => ScheduleSave();
         Cloud.UserChanged += (_, _) => ScheduleSync(TimeSpan.Zero);
         if (Settings.SyncPresets) ScheduleSync(TimeSpan.Zero);
+    }
+
+    /// <summary>
+    /// Gives each (re)found device its saved zone sizes; the resized device is reported again and
+    /// then matches, so this settles.
+    /// </summary>
+    private async Task RestoreZoneSizesAsync(ILogger log)
+    {
+        foreach (var size in Settings.ZoneSizes.ToList())
+        {
+            if (Devices.Devices.FirstOrDefault(d => d.Id == size.DeviceId) is IResizableDevice device
+                && device.ResizableZones.FirstOrDefault(z => z.Name == size.Zone) is { } zone && zone.LedCount != size.LedCount)
+            {
+                try { await device.ResizeZoneAsync(size.Zone, size.LedCount); }
+                catch (Exception ex) when (ex is IOException or ArgumentException or ObjectDisposedException) { log.LogWarning(ex, "Restoring the size of {Zone} failed", size.Zone); }
+            }
+        }
     }
 
     private readonly HashSet<IDeviceCommands> _watched = [];
