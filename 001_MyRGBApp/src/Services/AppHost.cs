@@ -106,7 +106,10 @@ public sealed class AppHost
         };
         await Devices.RefreshAsync();
         Engine.ExcludedDevices = Settings.ExcludedDevices.ToHashSet();
-        Lights.Preview(Presets.Find(Settings.ActivePresetId ?? "") ?? Presets.BuiltIns[0]);
+        // On a first start the default preset is the active one, so the Studio's Revert has one to go back to.
+        var first = Presets.Find(Settings.ActivePresetId ?? "") ?? Presets.BuiltIns[0];
+        Settings.ActivePresetId = first.Id;
+        Lights.Preview(first);
         Engine.Start();
         Batteries.Start();
         Sensors.Start();

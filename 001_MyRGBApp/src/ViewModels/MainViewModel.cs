@@ -421,7 +421,7 @@ public sealed partial class MainViewModel : ObservableObject
             .ThenBy(d => names[d.Id]))
         {
             Devices.Add(new DeviceRowViewModel(device, names[device.Id], !excluded.Contains(device.Id),
-                (id, inc) => { _host.SetExcluded(id, !inc); RefreshAlerts(); },
+                (id, inc) => { _host.SetExcluded(id, !inc); RefreshAlerts(); RefreshLayout(); },
                 _host.SetZoneSizeAsync,
                 id => _host.Lights.Flash(id)));
         }
@@ -457,7 +457,8 @@ public sealed partial class MainViewModel : ObservableObject
             DockItems.Add(new DockTileViewModel(row?.Name ?? device.Name,
                 place.X * DockTileViewModel.CanvasWidth, place.Y * DockTileViewModel.CanvasHeight,
                 System.Math.Max(24, place.Width * DockTileViewModel.CanvasWidth), System.Math.Max(24, place.Height * DockTileViewModel.CanvasHeight),
-                new SolidColorBrush(tint.Color, 0.14), tint, new RelayCommand(() => _host.Lights.Flash(device.Id))));
+                new SolidColorBrush(tint.Color, 0.14), tint, new RelayCommand(() => _host.Lights.Flash(device.Id)),
+                (x, y) => _host.Layout.Set(place with { X = x / DockTileViewModel.CanvasWidth, Y = y / DockTileViewModel.CanvasHeight })));
         }
     }
 

@@ -188,7 +188,11 @@ public sealed partial class StudioViewModel : ObservableObject
         OnPropertyChanged(nameof(SettingsDescription));
         OnPropertyChanged(nameof(HasParameters));
         OnPropertyChanged(nameof(SettingsHint));
+        OnPropertyChanged(nameof(PreviewSettings));
     }
+
+    /// <summary>A copy of the settings being tuned, new on each edit, so the Studio's preview redraws.</summary>
+    public IReadOnlyDictionary<string, string> PreviewSettings => new Dictionary<string, string>(CurrentSettings(), StringComparer.OrdinalIgnoreCase);
 
     public string SettingsTitle => ShowEffectEditor && SelectedEffect is { } e ? e.Name : "Settings";
     public string SettingsDescription => ShowEffectEditor ? SelectedEffect?.Description ?? "" : "";
@@ -204,6 +208,7 @@ public sealed partial class StudioViewModel : ObservableObject
     {
         var settings = CurrentSettings();
         settings[key] = value;
+        OnPropertyChanged(nameof(PreviewSettings));
 
         var deviceId = SelectedTarget.DeviceId;
         _host.Engine.UpdateLiveSettings(
