@@ -1,7 +1,10 @@
 // Stand-in for LibreHardwareMonitor (not served by any registry here): only the members MyRGB's
-// HardwareSensors calls. It reports one plausible machine: CPU load and clocks from /proc, memory
-// from /proc/meminfo, a CPU temperature from /sys/class/thermal where there is one, a GPU with fixed
-// values, and a motherboard Super I/O chip with one controllable fan whose speed follows its duty.
+// HardwareSensors calls. The CPU and memory are this machine's, read only from what /proc and /sys
+// give: load and clocks from /proc, memory from /proc/meminfo, a CPU temperature from
+// /sys/class/thermal only where there is one (no CPU power reading: none is read). The GPU and the
+// motherboard's Super I/O chip with its one fan stand in for devices this machine lacks, with fixed
+// values: GPU 45 °C, 3 % load, 1500 MHz, 18 W, 1024 of 8192 MB; board 32 °C; the fan runs at 40 %
+// unless software sets its duty, at 300 + 15 × duty RPM.
 using System.Globalization;
 
 namespace LibreHardwareMonitor.Hardware;
@@ -101,9 +104,8 @@ public sealed class Computer
         {
             var cores = Environment.ProcessorCount;
             var cpu = new Hardware(HardwareType.Cpu, "Stand-in CPU", "/cpu/0", ReadCpu)
-                .Add(SensorType.Load, "CPU Total", 0, () => _load.Length > 0 ? _load[0] : 0)
-                .Add(SensorType.Temperature, "CPU Package", 0, () => Thermal() ?? 35 + (_load.Length > 0 ? _load[0] : 0) * 0.4f)
-                .Add(SensorType.Power, "CPU Package", 0, () => 8 + (_load.Length > 0 ? _load[0] : 0) * 0.6f);
+                .Add(SensorType.Load, "CPU Total", 0, () => _load.Length > 0 ? _load[0] : 0);
+            if (Thermal() is not null) cpu.Add(SensorType.Temperature, "CPU Package", 0, Thermal);
             for (var c = 0; c < cores; c++)
             {
                 var core = c;
@@ -157,7 +159,7 @@ public sealed class Computer
     }
 
     private static float? Mhz(int core) => ReadLines("/proc/cpuinfo").Where(l => l.StartsWith("cpu MHz"))
-        .Select(l => float.Parse(l.Split(':')[1], CultureInfo.InvariantCulture)).ElementAtOrDefault(core) is > 0 and var mhz ? mhz : 3000;
+        .Select(l => float.Parse(l.Split(':')[1], CultureInfo.InvariantCulture)).ElementAtOrDefault(core) is > 0 and var mhz ? mhz : null;
 
     private static float? Thermal() =>
         float.TryParse(ReadLines("/sys/class/thermal/thermal_zone0/temp").FirstOrDefault(), out var milli) ? milli / 1000 : null;

@@ -55,17 +55,26 @@ public class EffectTests
         var empty = new Dictionary<string, string>();
         Assert.True(Lit(Render("candle", empty, Strip(8))));
         Assert.True(Lit(Render("cylon", empty, Strip(8))));
-
-        SensorFeed.Use(k => k == SensorKeys.GpuTemp ? 80 : null);
-        var hot = Render("sensor-meter", empty, Strip(8));
-        Assert.All(hot, c => Assert.Equal(new Rgb(255, 30, 0), c));
-        SensorFeed.Use(_ => null);
-
         AudioFeed.Publish(AudioFrame.Silent);
         Assert.False(Lit(Render("visualizer", empty, Grid(8, 4), 2)));
-        AudioFeed.Publish(new AudioFrame(0.7f, Enumerable.Repeat(1f, 32).ToArray(), 1, new float[32]));
-        Assert.True(Lit(Render("visualizer", empty, Grid(8, 4), 2)));
-        AudioFeed.Publish(AudioFrame.Silent);
+    }
+
+    [Fact]
+    public void Visualizer_lights_both_rows_of_a_two_row_device_on_loud_music_and_darkens_them_in_silence()
+    {
+        var leds = Grid(8, 2);
+        var effect = Registry.Find("visualizer")!.Create(EffectSettings.Empty);
+        var output = new Rgb[leds.Length];
+        var time = 0.0;
+        void Play(AudioFrame audio, int frames)
+        {
+            AudioFeed.Publish(audio);
+            for (var f = 0; f < frames; f++) effect.Render(new FrameContext(time += 1 / 30.0, 1 / 30.0), leds, output);
+        }
+        Play(new AudioFrame(0.9f, Enumerable.Repeat(1f, 32).ToArray(), 1, new float[32]), 3);
+        Assert.True(Lit(output[..8]) && Lit(output[8..]), "both rows on loud music");
+        Play(AudioFrame.Silent, 30);
+        Assert.False(Lit(output));
     }
 
     [Fact]

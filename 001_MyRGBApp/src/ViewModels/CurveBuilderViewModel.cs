@@ -47,7 +47,7 @@ public sealed partial class CurveBuilderViewModel : ObservableObject
 
     /// <summary>Shapes the user chose to remember, shared across every builder;
     /// surviving a restart is why they live in settings, not in the window.</summary>
-    public System.Collections.Generic.IReadOnlyList<SavedCurve> Saved => _host.Settings.SavedCurves;
+    public System.Collections.Generic.IReadOnlyList<SavedCurve> Saved => _host.Settings.SavedCurves.ToList();
 
     /// <summary>Start/Full/Min/Shape all route into the same recompute — the dialog
     /// has no "preview" button because there's nothing between looking at it and
@@ -107,8 +107,8 @@ public sealed partial class CurveBuilderViewModel : ObservableObject
         // that produced them.
         _host.Settings.SavedCurves.Add(new SavedCurve(name, Follow?.Key ?? "avg.temp", Preview));
         _host.ScheduleSave();
-        // Saved returns the settings list itself, which changes in place, so the property change
-        // has to be raised by hand for the view to refresh.
+        // Saved hands out a fresh copy of the settings list, so raising its change gives the view a
+        // new list to show.
         OnPropertyChanged(nameof(Saved));
         // A blank box can regenerate as a different default (Start/Full moved),
         // leaving a name in the box that no longer describes the curve.

@@ -140,8 +140,9 @@ internal sealed class VisualizerEffect : Effect
         string style = s.Choice("style"), fg = s.Choice("foreground"), bg = s.Choice("background");
         var whole = s.Choice("drawOn") == "Whole desk";
         // A single row has no height to draw bars in, so there each LED shows its band as brightness.
-        var flat = true;
-        for (var i = 1; i < leds.Length && flat; i++) flat = (whole ? leds[i].Y == leds[0].Y : leds[i].LocalY == leds[0].LocalY);
+        var rows = new HashSet<float>();
+        foreach (var led in leds) rows.Add(whole ? led.Y : led.LocalY);
+        var flat = rows.Count == 1;
         for (var i = 0; i < leds.Length; i++)
         {
             double x = whole ? leds[i].X : leds[i].LocalX, up = 1 - (whole ? leds[i].Y : leds[i].LocalY);
@@ -151,7 +152,9 @@ internal sealed class VisualizerEffect : Effect
                 "Bar" => Math.Abs(x - 0.5) * 2 <= bass ? Pattern(fg, x, bass, t) : back,
                 "Single color" => Rgb.Lerp(back, Pattern(fg, x, bass, t), bass),
                 _ when flat => Rgb.Lerp(back, Pattern(fg, x, 1, t), _shown[Math.Clamp((int)(x * _shown.Length), 0, _shown.Length - 1)]),
-                _ => up < _shown[Math.Clamp((int)(x * _shown.Length), 0, _shown.Length - 1)] ? Pattern(fg, x, up, t) : back,
+                // A bar lights an LED once its level passes the bottom of that LED's row (and is
+                // above silence), so each row of a device, even one two rows high, follows it.
+                _ => Math.Max(0.02, up * (rows.Count - 1) / rows.Count) < _shown[Math.Clamp((int)(x * _shown.Length), 0, _shown.Length - 1)] ? Pattern(fg, x, up, t) : back,
             };
         }
     }
