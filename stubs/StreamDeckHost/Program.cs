@@ -1,7 +1,8 @@
 // Stand-in for the Stream Deck software, which doesn't run here: one short example host that does
 // its part and no more. It listens on a local WebSocket, starts the plug-in the way Stream Deck does
 // (-port -pluginUUID -registerEvent -info), checks the registration, shows one key of each action,
-// presses them (a dial for brightness) and prints what the plug-in sends back.
+// presses them (a dial for brightness), then a brightness key whose settings page saved 40 %, and
+// prints what the plug-in sends back.
 // Usage: StreamDeckHost <path to MyRGB.StreamDeck.dll> [preset id]
 using System.Diagnostics;
 using System.Net;
@@ -48,6 +49,11 @@ foreach (var action in new[] { "preset", "power", "power", "pause", "pause", "ne
 }
 await SendAsync("dialRotate", "brightness", new JsonObject { ["ticks"] = -10 });
 await Task.Delay(1500);
+// The settings page saved a level; Stream Deck hands it on with didReceiveSettings.
+var level = new JsonObject { ["brightness"] = 40 };
+await SendAsync("didReceiveSettings", "brightness", new JsonObject { ["settings"] = level.DeepClone(), ["controller"] = "Keypad" }, "ctx-brightness-key");
+await SendAsync("keyDown", "brightness", new JsonObject { ["settings"] = level.DeepClone() }, "ctx-brightness-key");
+await Task.Delay(1500);
 
 await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
 await printer;
@@ -55,9 +61,9 @@ plugin.WaitForExit(10_000);
 Console.WriteLine($"The plug-in exited with {(plugin.HasExited ? plugin.ExitCode.ToString() : "no exit yet")}");
 return 0;
 
-async Task SendAsync(string @event, string action, JsonObject payload)
+async Task SendAsync(string @event, string action, JsonObject payload, string? context = null)
 {
-    var message = new JsonObject { ["event"] = @event, ["action"] = "com.myrgb.streamdeck." + action, ["context"] = "ctx-" + action, ["device"] = "dev1", ["payload"] = payload };
+    var message = new JsonObject { ["event"] = @event, ["action"] = "com.myrgb.streamdeck." + action, ["context"] = context ?? "ctx-" + action, ["device"] = "dev1", ["payload"] = payload };
     Console.WriteLine($"-> {message.ToJsonString()}");
     await socket.SendAsync(Encoding.UTF8.GetBytes(message.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None);
 }

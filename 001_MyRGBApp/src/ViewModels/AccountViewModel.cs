@@ -75,29 +75,30 @@ public sealed partial class AccountViewModel : ObservableObject
         // A new sign-in cancels any browser sign-in still pending, so only the latest attempt can
         // finish and update Status.
         _signIn?.Cancel();
-        _signIn = new CancellationTokenSource();
+        var attempt = _signIn = new CancellationTokenSource();
         IsBusy = true;
         Status = "Finish signing in in your browser…";
         try
         {
             await _host.Cloud.SignInAsync(provider, _signIn.Token);
-            Status = "";
+            if (attempt == _signIn) Status = "";
         }
+        // An attempt that a newer one replaced leaves Status and IsBusy to that one.
         catch (System.OperationCanceledException)
         {
-            Status = "";
+            if (attempt == _signIn) Status = "";
         }
         catch (CloudException e)
         {
-            Status = e.Message;
+            if (attempt == _signIn) Status = e.Message;
         }
         catch (System.Net.Http.HttpRequestException)
         {
-            Status = "Couldn't reach the MyRGB service. Check your internet connection.";
+            if (attempt == _signIn) Status = "Couldn't reach the MyRGB service. Check your internet connection.";
         }
         finally
         {
-            IsBusy = false;
+            if (attempt == _signIn) IsBusy = false;
         }
     }
 

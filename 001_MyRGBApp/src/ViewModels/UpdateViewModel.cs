@@ -84,9 +84,20 @@ public sealed partial class UpdateViewModel : ObservableObject
             Status = "Checking…";
         }
 
-        // An exception here escapes unhandled; on a manual check Busy would then stay true and
-        // block later checks and installs.
-        var found = await feed.FindUpdateAsync(CurrentVersion, default);
+        UpdateInfo? found;
+        try
+        {
+            found = await feed.FindUpdateAsync(CurrentVersion, default);
+        }
+        catch (Exception ex)
+        {
+            // A feed that can't be reached or read is logged and, on a manual check, reported;
+            // Busy is cleared so later checks and installs still run.
+            _log.LogWarning(ex, "Checking for updates failed");
+            Busy = false;
+            Status = notify ? "Couldn't check for updates. Check your connection and try again." : null;
+            return;
+        }
         Busy = false;
         if (found is not null)
         {
