@@ -23,7 +23,7 @@ public sealed record CloudConfig(string Url, string PublishableKey)
 			: new CloudConfig(url.TrimEnd('/'), key);
 	}
 
-	private static string? BuildValue(string name) =>
+	internal static string? BuildValue(string name) =>
 		typeof(CloudConfig).Assembly
 			.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
 			.OfType<System.Reflection.AssemblyMetadataAttribute>()

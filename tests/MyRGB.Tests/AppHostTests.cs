@@ -7,6 +7,7 @@ using MyRGB.Core;
 using MyRGB.Core.Devices;
 using MyRGB.Core.Presets;
 using MyRGB.Core.Sensors;
+using MyRGB.Core.Vendors;
 using MyRGB.Providers.OpenRgb;
 using OpenRgbStub;
 
@@ -19,14 +20,16 @@ public class AppHostTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    internal static AppHostOptions Options(string dir, bool api = false, params IDeviceProvider[] providers) => new()
+    internal static AppHostOptions Options(string dir, bool api = false, IDeviceProvider[]? providers = null, Func<ISensorSource>? sensors = null,
+        Func<IReadOnlyList<DetectedVendorApp>>? vendors = null, Func<UpdateFeed>? updates = null) => new()
     {
         DataDirectory = dir,
-        Providers = (_, _) => providers,
+        Providers = (_, _) => providers ?? [],
         BatteryProviders = () => [],
-        Sensors = () => new NoSensors(),
+        Sensors = sensors ?? (() => new NoSensors()),
         Cloud = () => new OfflineCloud(),
-        DetectVendorApps = () => [],
+        DetectVendorApps = vendors ?? (() => []),
+        Updates = updates,
         ListenToAudio = false,
         EnableApi = api,
     };
@@ -34,7 +37,7 @@ public class AppHostTests : IDisposable
     [Fact]
     public async Task Presets_activate_step_and_shuffle_through_the_lights()
     {
-        var host = new AppHost(Options(_dir, false, new FakeProvider("fake", 0, new FakeDevice("strip", 4))));
+        var host = new AppHost(Options(_dir, providers: [new FakeProvider("fake", 0, new FakeDevice("strip", 4))]));
         await host.StartAsync();
         var changes = 0;
         host.Lights.StateChanged += (_, _) => changes++;
@@ -62,7 +65,7 @@ public class AppHostTests : IDisposable
     {
         var strip = new FakeDevice("strip", 4);
         var other = new FakeDevice("other", 2);
-        var host = new AppHost(Options(_dir, false, new FakeProvider("fake", 0, strip, other)));
+        var host = new AppHost(Options(_dir, providers: [new FakeProvider("fake", 0, strip, other)]));
         await host.StartAsync();
         var mine = host.Presets.Save(new Preset { Id = PresetLibrary.NewId("Desk"), Name = "Desk", EffectId = "static", Settings = new() { ["color"] = "#102030" } });
         host.Lights.ActivatePreset(mine.Id);
@@ -76,7 +79,7 @@ public class AppHostTests : IDisposable
         Assert.Equal(writes, other.Writes);
         host.Shutdown();
 
-        var again = new AppHost(Options(_dir, false, new FakeProvider("fake", 0, new FakeDevice("strip", 4))));
+        var again = new AppHost(Options(_dir, providers: [new FakeProvider("fake", 0, new FakeDevice("strip", 4))]));
         await again.StartAsync();
         Assert.Equal(new LightingState(true, 0.5, mine.Id, "Desk", true), again.Lights.State);
         Assert.Equal(60, again.Engine.Fps);
@@ -90,7 +93,7 @@ public class AppHostTests : IDisposable
     {
         using var server = new StubServer(0);
         var options = new OpenRgbOptions { Port = server.Port };
-        var host = new AppHost(Options(_dir, false, new OpenRgbProvider(options)));
+        var host = new AppHost(Options(_dir, providers: [new OpenRgbProvider(options)]));
         await host.StartAsync();
         var strip = host.Devices.Devices.Single(d => d.Name == "Stub LED Strip");
         await host.SetZoneSizeAsync(strip.Id, "Strip", 20);
@@ -99,7 +102,7 @@ public class AppHostTests : IDisposable
         host.Shutdown();
 
         server.Controllers[0].Zones[0].Count = 8;
-        var again = new AppHost(Options(_dir, false, new OpenRgbProvider(new OpenRgbOptions { Port = server.Port })));
+        var again = new AppHost(Options(_dir, providers: [new OpenRgbProvider(new OpenRgbOptions { Port = server.Port })]));
         await again.StartAsync();
         Assert.True(CoreTests.WaitFor(() => server.Controllers[0].Zones[0].Count == 20));
 

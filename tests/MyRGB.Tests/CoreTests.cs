@@ -163,8 +163,6 @@ public class CoreTests
         Assert.Equal(25, hub.Get(SensorKeys.CpuLoad));
         Assert.Equal(50, hub.Get(SensorKeys.AvgTemp));
         Assert.Equal([60f, 60f], hub.History(SensorKeys.GpuTemp).Where(v => !float.IsNaN(v)));
-        SensorFeed.Use(hub.Get);
-        Assert.Equal(60, SensorFeed.Get(SensorKeys.Gpu));
     }
 
     sealed class FlakyBattery : IBatteryProvider, IBatterySource

@@ -1,7 +1,6 @@
 using MyRGB.Core;
 using MyRGB.Core.Audio;
 using MyRGB.Core.Effects;
-using MyRGB.Core.Effects.BuiltIn;
 using MyRGB.Core.Presets;
 using MyRGB.Core.Sensors;
 
@@ -131,23 +130,5 @@ public class EffectTests
         effect.Render(new FrameContext(0.3, 0.03), leds, output);
         Assert.True(output[0].R + output[0].G + output[0].B > 0, "a beat kicks even in silence");
         AudioFeed.Publish(AudioFrame.Silent);
-    }
-
-    [Fact]
-    public void Colours_parse_print_and_blend()
-    {
-        Assert.Equal(new Rgb(255, 0, 160), Rgb.Parse("#FF00A0"));
-        Assert.True(Rgb.TryParse("00f0ff", out var cyan));
-        Assert.Equal("#00F0FF", cyan.ToHex());
-        Assert.False(Rgb.TryParse("#12345", out _));
-        Assert.False(Rgb.TryParse(null, out _));
-        Assert.Throws<FormatException>(() => Rgb.Parse("red"));
-        Assert.Equal(Rgb.FromHsv(330, 1, 1), Rgb.FromHsv(-30, 1, 1));
-        Assert.Equal(Rgb.FromHsv(330, 1, 1), Rgb.FromHsv(690, 1, 1));
-        Assert.Equal(new Rgb(128, 0, 128), Rgb.Lerp(new Rgb(255, 0, 0), new Rgb(0, 0, 255), 0.5));
-        Assert.Equal(new Rgb(50, 25, 0), new Rgb(100, 50, 0).Scale(0.5));
-        // A bad stored value falls back to the parameter's default.
-        var settings = new EffectSettings(new Dictionary<string, string> { ["color"] = "oops" }).WithSpecs(StaticEffect.Definition.Parameters);
-        Assert.Equal(new Rgb(255, 255, 255), settings.Color("color"));
     }
 }

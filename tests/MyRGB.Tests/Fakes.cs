@@ -1,5 +1,6 @@
 using MyRGB.Core;
 using MyRGB.Core.Devices;
+using MyRGB.Core.Sensors;
 
 namespace MyRGB.Tests;
 
@@ -36,6 +37,21 @@ sealed class FakeProvider(string id, int priority, params IRgbDevice[] devices) 
     public Task<IReadOnlyList<IRgbDevice>> DiscoverAsync(CancellationToken ct = default) => Task.FromResult<IReadOnlyList<IRgbDevice>>(devices);
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     public void Changed() => DevicesChanged?.Invoke(this, EventArgs.Empty);
+}
+
+/// <summary>A sensor source with one CPU temperature and one fan that keeps the duty it was set to.</summary>
+sealed class OneFanSource : ISensorSource, IFanChannel
+{
+    public IReadOnlyList<IFanChannel> Fans => [this];
+    public IReadOnlyList<SensorReading> Read() => [new("t", SensorCategory.Cpu, "CPU", "Package", SensorKind.Temperature, 51.5, SensorKeys.CpuTemp)];
+    public string Id => "fan/0";
+    public string Name => "Fan #1";
+    public string GuardKey => SensorKeys.CpuTemp;
+    public double? Rpm => 900;
+    public double? Percent { get; set; }
+    public void Set(double percent) => Percent = percent;
+    public void Reset() => Percent = null;
+    public void Dispose() { }
 }
 
 /// <summary>The audio and sensor feeds are process-wide, so the tests that read them run alone.</summary>

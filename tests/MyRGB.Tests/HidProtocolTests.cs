@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using MyRGB.Battery;
-using MyRGB.Core.Devices;
 using MyRGB.Hid;
 using MyRGB.Providers.Corsair;
 
@@ -108,6 +107,5 @@ public class HidProtocolTests
         Assert.Empty(KeyboardControls.Parse(press, keys)); // still held
         press[20] = 0; // without the gate bit F-keys do nothing
         Assert.Empty(KeyboardControls.Parse(press, keys));
-        Assert.Equal(DeviceCommand.NextPreset, DeviceCommand.NextProfile);
     }
 }

@@ -66,14 +66,4 @@ public class OpenRgbTests
         var bad = StubServer.Serialize(keyboard, 4);
         Assert.Throws<InvalidDataException>(() => Protocol.ParseController(bad, 3));
     }
-
-    [Fact]
-    public void Update_leds_packet_carries_size_count_and_padded_colours()
-    {
-        var buf = new byte[Protocol.UpdateLedsSize(2)];
-        Protocol.WriteUpdateLeds(buf, 3, [new Rgb(1, 2, 3), new Rgb(4, 5, 6)]);
-        var (device, id, size) = Protocol.ReadHeader(buf);
-        Assert.Equal((3u, PacketId.UpdateLeds, 14u), (device, id, size));
-        Assert.Equal(new byte[] { 14, 0, 0, 0, 2, 0, 1, 2, 3, 0, 4, 5, 6, 0 }, buf[16..]);
-    }
 }

@@ -35,20 +35,6 @@ public class SensorTests
         Assert.NotEqual(80, fan.Percent);
     }
 
-    sealed class OneFanSource : ISensorSource, IFanChannel
-    {
-        public IReadOnlyList<IFanChannel> Fans => [this];
-        public IReadOnlyList<SensorReading> Read() => [new("t", SensorCategory.Cpu, "CPU", "Package", SensorKind.Temperature, 51.5, SensorKeys.CpuTemp)];
-        public string Id => "fan/0";
-        public string Name => "Fan #1";
-        public string GuardKey => SensorKeys.CpuTemp;
-        public double? Rpm => 900;
-        public double? Percent { get; set; }
-        public void Set(double percent) => Percent = percent;
-        public void Reset() => Percent = null;
-        public void Dispose() { }
-    }
-
     static SensorPipe.Response? Raw(NamedPipeClientStream pipe, byte[] frame)
     {
         pipe.Write(frame);

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Security.Cryptography;
+using MyRGB.Cloud;
 
 namespace MyRGB.App.Services;
 
@@ -7,9 +8,9 @@ namespace MyRGB.App.Services;
 public sealed record UpdateInfo(Version Version, string? InstallerSha256, Uri ReleaseUrl, string InstallerName, Uri InstallerUrl);
 
 /// <summary>
-/// The release feed: a JSON document {version, notes, installer, sha256} at a URL set at build time
-/// (UpdateFeed assembly metadata) or by MYRGB_UPDATE_FEED. No feed is configured by default, and
-/// then no update is looked for.
+/// The release feed: a JSON document {version, notes, installer, sha256} at a URL set by
+/// MYRGB_UPDATE_FEED or at build time (UpdateFeed assembly metadata of MyRGB.Cloud, read as
+/// CloudConfig reads its own). No feed is configured by default, and then no update is looked for.
 /// </summary>
 public sealed class UpdateFeed(Uri feed, HttpClient? http = null)
 {
@@ -19,7 +20,7 @@ public sealed class UpdateFeed(Uri feed, HttpClient? http = null)
 
     public static UpdateFeed? Load()
     {
-        var url = BuildSetting.Read("MYRGB_UPDATE_FEED", "UpdateFeed");
+        var url = Environment.GetEnvironmentVariable("MYRGB_UPDATE_FEED") ?? CloudConfig.BuildValue("UpdateFeed");
         return Uri.TryCreate(url, UriKind.Absolute, out var uri) ? new UpdateFeed(uri) : null;
     }
 
