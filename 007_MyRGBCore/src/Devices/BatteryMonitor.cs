@@ -12,7 +12,7 @@ public sealed record BatteryStatus(int Percent, bool Charging, bool Estimated = 
 
 /// <summary>One battery, at one moment.</summary>
 public sealed record BatteryReading(
-    string HardwareKey, string Name, BatteryStatus Status, DateTime ReadAt);
+    string HardwareKey, string Name, BatteryStatus? Status, DateTime ReadAt);
 
 /// <summary>
 /// Polls the <see cref="IBatteryProvider"/>s and publishes what they report.

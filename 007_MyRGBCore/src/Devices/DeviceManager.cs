@@ -59,7 +59,8 @@ public sealed class DeviceManager : IAsyncDisposable
         try
         {
             var found = new List<(IDeviceProvider Provider, IRgbDevice Device)>();
-            foreach (var provider in _providers)
+            // A copy, because a provider may still be registered while this refresh runs.
+            foreach (var provider in _providers.ToArray())
             {
                 try
                 {

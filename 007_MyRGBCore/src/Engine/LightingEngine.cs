@@ -62,9 +62,11 @@ public sealed class LightingEngine : IDisposable
         _log = log ?? NullLogger<LightingEngine>.Instance;
 
         // Device and layout changes keep running effects so animations do not restart.
-        _devices.DevicesChanged += (_, _) => Rebuild(keepEffects: true);
-        _layout.Changed += (_, _) => Rebuild(keepEffects: true);
+        _devices.DevicesChanged += OnSourcesChanged;
+        _layout.Changed += OnSourcesChanged;
     }
+
+    private void OnSourcesChanged(object? sender, EventArgs e) => Rebuild(keepEffects: true);
 
     /// <summary>Published on the render thread, roughly every 33 ms, with independent copies.</summary>
     public event Action<FrameSnapshot>? FrameRendered;
@@ -145,7 +147,12 @@ public sealed class LightingEngine : IDisposable
         _thread = null;
     }
 
-    public void Dispose() => Stop();
+    public void Dispose()
+    {
+        Stop();
+        _devices.DevicesChanged -= OnSourcesChanged;
+        _layout.Changed -= OnSourcesChanged;
+    }
 
     private void Rebuild(bool keepEffects)
     {
@@ -156,7 +163,7 @@ public sealed class LightingEngine : IDisposable
                 var excluded = _excluded;
                 // Devices without LEDs are left out of the plan like excluded ones.
                 var devices = _devices.Devices.Where(d => !excluded.Contains(d.Id) && d.Leds.Count > 0).ToList();
-                _plan = RenderPlan.Build(devices, _preset, _effects, _layout, keepEffects ? _plan : null);
+                _plan = RenderPlan.Build(devices, _preset, _effects, _layout, _plan, keepEffects);
             }
             catch (Exception ex)
             {
@@ -240,7 +247,7 @@ public sealed class LightingEngine : IDisposable
         var now = Environment.TickCount64;
         // An expired request is cleared here on the render thread, so Flashing and later frames
         // see it gone without another call.
-        if (now >= f.Until) { _flash = null; return null; }
+        if (now >= f.Until) { Interlocked.CompareExchange(ref _flash, null, f); return null; }
         // Milliseconds since the start, times 2 Hz, times 2π. At 0 ms the phase is 0 (level 1.0),
         // at 250 ms it is π (level 0.25), and at 500 ms it is 2π (back to 1.0).
         var phase = (now - f.Start) / 1000.0 * 2.0 * 2 * Math.PI; // 2 Hz
@@ -274,7 +281,7 @@ public sealed class LightingEngine : IDisposable
         public Group[] Groups { get; }
 
         public static RenderPlan Build(IReadOnlyList<IRgbDevice> devices, Preset? preset, EffectRegistry effects,
-            CanvasLayout layout, RenderPlan? previous)
+            CanvasLayout layout, RenderPlan? previous, bool keepEffects = true)
         {
             // With no preset or no devices the plan is Empty, so nothing is rendered or pushed.
             if (preset is null || devices.Count == 0) return Empty;
@@ -333,8 +340,8 @@ public sealed class LightingEngine : IDisposable
                 if (definition is null) continue;
                 // An effect instance is reused only when both the group key and the effect id
                 // match, so animation state carries across device and layout changes. Activate
-                // passes no previous plan, so a new preset always gets fresh effects.
-                var prev = previous?.Groups.FirstOrDefault(g => g.Key == key && g.EffectId == bucket.EffectId);
+                // asks for no effects to be kept, so a new preset always gets fresh effects.
+                var prev = keepEffects ? previous?.Groups.FirstOrDefault(g => g.Key == key && g.EffectId == bucket.EffectId) : null;
                 var effect = prev?.Effect ?? definition.Create(new EffectSettings(bucket.Settings));
                 groups.Add(new Group(key, bucket.EffectId, effect, bucket.Targets));
             }

@@ -156,6 +156,9 @@ public sealed class SensorHub : IDisposable
             // History never sees a slot that is only half written.
             var slot = _ticks % HistoryLength;
             var byKey = new Dictionary<string, double?>(StringComparer.OrdinalIgnoreCase);
+            // Every ring's slot is cleared first, so a sensor that stopped reporting reads NaN for
+            // this tick rather than what it held 300 ticks ago.
+            foreach (var ring in _history.Values) ring[slot] = float.NaN;
             foreach (var reading in latest)
             {
                 // A reading is recorded under both its id and its key, so History accepts either.
