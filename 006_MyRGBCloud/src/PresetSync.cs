@@ -28,7 +28,13 @@ public sealed class PresetSync
         if (_cloud.User is not { } user) return null;
         // Only one sync runs at a time; a second caller waits here rather than merging against a
         // state file the first one is about to replace.
-        await _gate.WaitAsync(ct);
+        try { await _gate.WaitAsync(ct); }
+        catch (OperationCanceledException)
+        {
+            const string cancelled = "Sync was cancelled. Your presets will sync next time.";
+            Synced?.Invoke(this, cancelled);
+            return cancelled;
+        }
         string? error = null;
         try
         {
@@ -47,9 +53,11 @@ public sealed class PresetSync
             SaveState(user.Id, plan.NewState);
             LastSynced = DateTimeOffset.UtcNow;
         }
-        catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is CloudException or HttpRequestException or OperationCanceledException or IOException or UnauthorizedAccessException)
         {
-            error = ex is CloudException c ? c.Message : "Couldn't reach the MyRGB service. Your presets will sync next time.";
+            error = ex is CloudException c ? c.Message
+                : ex is IOException or UnauthorizedAccessException ? "Couldn't read or save your presets on this PC. They will sync next time."
+                : "Couldn't reach the MyRGB service. Your presets will sync next time.";
         }
         finally { _gate.Release(); }
 

@@ -67,15 +67,15 @@ public sealed partial class SupabaseCloud : ICloud, IDisposable
         var session = _session;
         if (session is not null)
         {
-            // A failed logout call must not keep the user signed in here, so network errors are
-            // ignored and the local session is still cleared.
+            // A failed logout call must not keep the user signed in here, so network errors and
+            // timeouts are ignored and the local session is still cleared.
             try
             {
                 using var req = new HttpRequestMessage(HttpMethod.Post, "auth/v1/logout");
                 req.Headers.Authorization = new("Bearer", session.AccessToken);
                 using var _ = await _http.SendAsync(req);
             }
-            catch (HttpRequestException) { }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
         }
         SetSession(null);
     }
