@@ -189,7 +189,7 @@ public sealed partial class AccountViewModel : ObservableObject
         // defaults below apply.
         SupporterStatus? status = null;
         try { if (_host.Cloud.User != null) status = await _host.Cloud.GetSupportAsync(); }
-        catch (System.Net.Http.HttpRequestException) { /* offline: show nothing rather than wrong info */ }
+        catch (System.Exception e) when (e is System.Net.Http.HttpRequestException or TaskCanceledException) { /* offline or timed out: show nothing rather than wrong info */ }
 
         // The flag mutes OnShowBadgeChanged while the loaded values are applied, so filling in
         // ShowBadge from the server is not sent back as a user change. It is cleared only after

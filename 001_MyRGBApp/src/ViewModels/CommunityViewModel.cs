@@ -104,6 +104,8 @@ public sealed partial class CommunityViewModel : ObservableObject
     private readonly AppHost _host;
     private readonly AccountViewModel _account;
     private CancellationTokenSource? _searchDebounce;
+    // Counts loads, so only the latest one fills the list when an earlier, slower one answers last.
+    private int _loads;
 
     public ObservableCollection<SharedPresetViewModel> Items { get; } = [];
     public ObservableCollection<Preset> Shareable { get; } = [];
@@ -168,12 +170,14 @@ public sealed partial class CommunityViewModel : ObservableObject
         // With no service configured the page keeps whatever it shows and never reports an error.
         if (!_host.Cloud.IsConfigured) return;
 
+        var load = ++_loads;
         IsLoading = true;
         Status = "";
         try
         {
             var sort = Sort == "Newest" ? CommunitySort.Newest : CommunitySort.Popular;
             var page = await _host.Cloud.BrowseAsync(Search, sort);
+            if (load != _loads) return;
             // Clearing only after the request succeeds leaves the previous results visible when
             // the service fails.
             Items.Clear();
@@ -182,11 +186,13 @@ public sealed partial class CommunityViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
         {
+            if (load != _loads) return;
             Status = ex is CloudException c ? c.Message : "Couldn't reach the MyRGB service. Check your internet connection.";
         }
         finally
         {
-            IsLoading = false;
+            if (load == _loads)
+                IsLoading = false;
             // Set even on failure, so an empty list after an error counts as loaded rather than as
             // the initial blank state.
             LoadedOnce = true;
@@ -210,7 +216,7 @@ public sealed partial class CommunityViewModel : ObservableObject
         if (IsSignedIn)
         {
             try { await _host.Cloud.CountInstallAsync(item.Shared.Id); }
-            catch (Exception ex) when (ex is CloudException or HttpRequestException) { /* the count is cosmetic */ }
+            catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException) { /* the count is cosmetic */ }
         }
     }
 
@@ -223,7 +229,7 @@ public sealed partial class CommunityViewModel : ObservableObject
             // stays with the error shown.
             Items.Remove(item);
         }
-        catch (Exception ex) when (ex is CloudException or HttpRequestException)
+        catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
         {
             item.Status = ex.Message;
         }
@@ -236,7 +242,7 @@ public sealed partial class CommunityViewModel : ObservableObject
             await _host.Cloud.ReportAsync(item.Shared.Id, reason);
             item.Status = "Thanks. ElnoTro will take a look.";
         }
-        catch (Exception ex) when (ex is CloudException or HttpRequestException)
+        catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
         {
             item.Status = ex.Message;
         }
@@ -259,7 +265,7 @@ public sealed partial class CommunityViewModel : ObservableObject
             // refresh.
             await Load();
         }
-        catch (Exception ex) when (ex is CloudException or HttpRequestException)
+        catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
         {
             ShareStatus = ex is CloudException c ? c.Message : "Couldn't reach the MyRGB service.";
         }

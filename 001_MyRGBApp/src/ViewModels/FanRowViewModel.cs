@@ -48,9 +48,9 @@ public sealed partial class FanRowViewModel : ObservableObject
         FixedPercent = setting?.FixedPercent ?? 50;
 
         var points = setting?.Points;
-        // A stored curve needs at least two points to be used; null, empty or single-point lists
-        // fall back to the Balanced preset.
-        Points = points is { Count: > 1 } ? points : FanCurve.Balanced.ToList();
+        // A stored curve needs at least one point to be used (Full speed stores a single one); null
+        // or empty lists fall back to the Balanced preset.
+        Points = points is { Count: > 0 } ? points : FanCurve.Balanced.ToList();
 
         // Prefers the stored sensor, then the fan's own guard sensor, then the first option;
         // Sensor stays null only when follow is empty.
@@ -163,7 +163,10 @@ public sealed partial class FanRowViewModel : ObservableObject
         // A profile may follow a sensor this row wasn't offered; adding it lets Sensor take an
         // instance that is in Follow.
         if (!Follow.Any(f => f.Key == sensor.Key))
+        {
             Follow = Follow.Concat(new[] { sensor }).ToList();
+            OnPropertyChanged(nameof(Follow));
+        }
 
         Points = points;
         // Takes the entry from Follow rather than the argument, so an existing option with the

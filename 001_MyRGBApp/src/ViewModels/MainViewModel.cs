@@ -505,6 +505,7 @@ public sealed partial class MainViewModel : ObservableObject
         OtherBatteries.Clear();
         foreach (var reading in readings.Values
             .Where(r => !matched.Contains(r.HardwareKey))
+            .Where(r => r.Status is not null)
             .DistinctBy(r => r.Name))
         {
             OtherBatteries.Add(new BatteryOnlyViewModel(reading.Name, reading.Status));

@@ -283,7 +283,7 @@ public sealed partial class StudioViewModel : ObservableObject
                 {
                     DeviceId = id,
                     EffectId = previous?.EffectId ?? _baseEffectId,
-                    Settings = previous?.Settings ?? new Dictionary<string, string>(_baseSettings),
+                    Settings = previous?.Settings ?? new Dictionary<string, string>(_baseSettings, StringComparer.OrdinalIgnoreCase),
                 };
                 break;
 
