@@ -69,24 +69,33 @@ internal sealed class OpenRgbClient : IAsyncDisposable
         }
 
         var client = new OpenRgbClient(tcp);
-        // The read loop must be running before the first request, or the version reply would never
-        // be matched to its waiter.
-        client._readLoop = Task.Run(client.ReadLoopAsync);
-
-        await client.SendAsync(0, PacketId.SetClientName, Protocol.NullTerminated(clientName), ct);
-
         try
         {
-            var data = await client.RequestAsync(0, PacketId.RequestProtocolVersion,
-                Protocol.UInt32(4u), TimeSpan.FromSeconds(1), ct);
-            // Version 4 is the highest this client offers, so a server claiming more is capped at
-            // 4.
-            client.ProtocolVersion = Math.Min(4u, BitConverter.ToUInt32(data));
+            // The read loop must be running before the first request, or the version reply would never
+            // be matched to its waiter.
+            client._readLoop = Task.Run(client.ReadLoopAsync);
+
+            await client.SendAsync(0, PacketId.SetClientName, Protocol.NullTerminated(clientName), ct);
+
+            try
+            {
+                var data = await client.RequestAsync(0, PacketId.RequestProtocolVersion,
+                    Protocol.UInt32(4u), TimeSpan.FromSeconds(1), ct);
+                // Version 4 is the highest this client offers, so a server claiming more is capped at
+                // 4.
+                client.ProtocolVersion = Math.Min(4u, BitConverter.ToUInt32(data));
+            }
+            catch (TimeoutException)
+            {
+                // Servers that don't answer RequestProtocolVersion speak version 0.
+                client.ProtocolVersion = 0;
+            }
         }
-        catch (TimeoutException)
+        catch
         {
-            // Servers that don't answer RequestProtocolVersion speak version 0.
-            client.ProtocolVersion = 0;
+            // A handshake that fails after the connect releases the socket and the read loop too.
+            await client.DisposeAsync();
+            throw;
         }
 
         return client;

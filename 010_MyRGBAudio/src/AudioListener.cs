@@ -76,11 +76,12 @@ public sealed class AudioListener : IDisposable
 
     private void Start()
     {
+        WasapiLoopbackCapture? capture = null;
         try
         {
             // Opening can throw when there's no render device; the catch leaves _capture null so
             // the next tick, 100 ms later, retries.
-            var capture = new WasapiLoopbackCapture();
+            capture = new WasapiLoopbackCapture();
             // The analyzer is rebuilt per capture because band edges depend on the endpoint's
             // sample rate.
             _analyzer = new SpectrumAnalyzer(capture.WaveFormat.SampleRate);
@@ -95,6 +96,8 @@ public sealed class AudioListener : IDisposable
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Couldn't listen to audio");
+            // A capture that opened but wouldn't start is released before the next try.
+            capture?.Dispose();
             _capture = null;
         }
     }
