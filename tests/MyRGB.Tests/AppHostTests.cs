@@ -21,13 +21,14 @@ public class AppHostTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     internal static AppHostOptions Options(string dir, bool api = false, IDeviceProvider[]? providers = null, Func<ISensorSource>? sensors = null,
-        Func<IReadOnlyList<DetectedVendorApp>>? vendors = null, Func<UpdateFeed>? updates = null) => new()
+        Func<IReadOnlyList<DetectedVendorApp>>? vendors = null, Func<UpdateFeed>? updates = null, Func<ICloud>? cloud = null,
+        Func<IEnumerable<IBatteryProvider>>? batteries = null) => new()
     {
         DataDirectory = dir,
         Providers = (_, _) => providers ?? [],
-        BatteryProviders = () => [],
+        BatteryProviders = batteries ?? (() => []),
         Sensors = sensors ?? (() => new NoSensors()),
-        Cloud = () => new OfflineCloud(),
+        Cloud = cloud ?? (() => new OfflineCloud()),
         DetectVendorApps = vendors ?? (() => []),
         Updates = updates,
         ListenToAudio = false,

@@ -19,7 +19,7 @@ public class CloudTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
@@ -31,7 +31,7 @@ public class CloudTests : IDisposable
     SupabaseCloud Cloud(CloudBackendServer server, string name) =>
         new(new CloudConfig(server.Url, "test-key"), Directory.CreateDirectory(Path.Combine(_dir, name)).FullName);
 
-    static Preset Mine(string name) => new() { Id = PresetLibrary.NewId(name), Name = name, EffectId = "static", Settings = new() { ["color"] = "#123456" } };
+    internal static Preset Mine(string name) => new() { Id = PresetLibrary.NewId(name), Name = name, EffectId = "static", Settings = new() { ["color"] = "#123456" } };
 
     [Fact]
     public async Task Sign_in_sync_share_browse_install_report_delete_and_sign_out_against_the_stand_in()
@@ -63,6 +63,13 @@ public class CloudTests : IDisposable
         Assert.Null(await syncA.SyncAsync());
         Assert.Null(await syncB.SyncAsync());
         Assert.Equal(["Night"], libraryB.UserPresets.Select(p => p.Name));
+        // A state folder that can't be written fails the sync with a reason, raised as Synced too.
+        File.WriteAllText(Path.Combine(_dir, "not-a-folder"), "");
+        var blocked = new PresetSync(cloudA, libraryA, Path.Combine(_dir, "not-a-folder"));
+        string? reported = null;
+        blocked.Synced += (_, error) => reported = error;
+        Assert.StartsWith("Couldn't read or save your presets", await blocked.SyncAsync());
+        Assert.Equal(await blocked.SyncAsync(), reported);
 
         // Community: share, find by search, count an install, report; only the author deletes.
         await cloudA.ShareAsync(Mine("Neon Glow") with { Id = "x" }, ["#FF00A0"], "  pink  ");
@@ -92,6 +99,13 @@ public class CloudTests : IDisposable
         await cloudA.SignOutAsync();
         Assert.Null(cloudA.User);
         Assert.Equal(2, changes);
+        // A logout request that times out still signs the user out here.
+        using var stalledCloud = new SupabaseCloud(new CloudConfig(server.Url, "test-key"), Directory.CreateDirectory(Path.Combine(_dir, "d")).FullName,
+            new HeldHandler(r => r.RequestUri!.AbsolutePath.EndsWith("/logout") ? Task.FromException(new TaskCanceledException()) : null));
+        ICloud stalled = stalledCloud;
+        await stalled.SignInAsync("github", CancellationToken.None);
+        await stalled.SignOutAsync();
+        Assert.Null(stalled.User);
         await Assert.ThrowsAsync<CloudException>(() => cloudA.ShareAsync(Mine("Late"), [], ""));
     }
 

@@ -48,6 +48,19 @@ public class CoreTests
         Assert.True(WaitFor(() => strip.Last?[0] == new Rgb(0, 128, 0)));
         Thread.Sleep(1200);
         Assert.Equal(writes, other.Writes);
+
+        // A preset activated while a write is still out waits for it rather than starting a second one.
+        strip.Pending = new TaskCompletionSource();
+        writes = strip.Writes;
+        engine.Activate(Static("#0000FF"));
+        Assert.True(WaitFor(() => strip.Writes == writes + 1));
+        engine.Activate(Static("#FF0000"));
+        Thread.Sleep(300);
+        Assert.Equal(writes + 1, strip.Writes);
+        var pending = strip.Pending;
+        strip.Pending = null;
+        pending.SetResult();
+        Assert.True(WaitFor(() => strip.Last?[0] == new Rgb(128, 0, 0)));
         engine.Stop();
     }
 
@@ -145,10 +158,11 @@ public class CoreTests
 
     sealed class FakeSensors : ISensorSource
     {
+        public bool GpuGone;
         public IReadOnlyList<SensorReading> Read() =>
         [
             new("cpu/temp", SensorCategory.Cpu, "CPU", "Package", SensorKind.Celsius, 40, SensorKeys.CpuTemp),
-            new("gpu/temp", SensorCategory.Gpu, "GPU", "Core", SensorKind.Temperature, 60, SensorKeys.GpuTemp),
+            .. GpuGone ? [] : new SensorReading[] { new("gpu/temp", SensorCategory.Gpu, "GPU", "Core", SensorKind.Temperature, 60, SensorKeys.GpuTemp) },
             new("cpu/load", SensorCategory.Cpu, "CPU", "Total", SensorKind.Percent, 25, SensorKeys.CpuLoad),
         ];
         public void Dispose() { }
@@ -157,15 +171,22 @@ public class CoreTests
     [Fact]
     public void SensorHub_publishes_readings_by_key_with_history_and_the_average_temperature()
     {
-        using var hub = new SensorHub(new FakeSensors());
+        var sensors = new FakeSensors();
+        using var hub = new SensorHub(sensors);
         hub.Poll();
         hub.Poll();
         Assert.Equal(25, hub.Get(SensorKeys.CpuLoad));
         Assert.Equal(50, hub.Get(SensorKeys.AvgTemp));
         Assert.Equal([60f, 60f], hub.History(SensorKeys.GpuTemp).Where(v => !float.IsNaN(v)));
+
+        // A sensor that stops reporting reads NaN from then on, also once the history has wrapped.
+        for (var i = 0; i < SensorHub.HistoryLength; i++) hub.Poll();
+        sensors.GpuGone = true;
+        hub.Poll();
+        Assert.True(float.IsNaN(hub.History(SensorKeys.GpuTemp)[^1]));
     }
 
-    sealed class FlakyBattery : IBatteryProvider, IBatterySource
+    internal sealed class FlakyBattery : IBatteryProvider, IBatterySource
     {
         public bool Fail;
         public IReadOnlyList<IBatterySource> Discover() => [this];
@@ -181,10 +202,10 @@ public class CoreTests
         var battery = new FlakyBattery();
         await using var monitor = new BatteryMonitor([battery]);
         await monitor.RefreshAsync();
-        Assert.Equal(55, monitor.Readings["usb:046d:0ab5"].Status.Percent);
+        Assert.Equal(55, monitor.Readings["usb:046d:0ab5"].Status!.Percent);
         battery.Fail = true;
         await monitor.RefreshAsync();
-        Assert.Equal(55, monitor.Readings["usb:046d:0ab5"].Status.Percent);
+        Assert.Equal(55, monitor.Readings["usb:046d:0ab5"].Status!.Percent);
     }
 
     [Fact]

@@ -17,12 +17,14 @@ sealed class FakeDevice(string id, int leds, string? hardwareKey = null, DeviceT
     public IReadOnlyList<ZoneInfo> Zones => [new ZoneInfo("All", 0, leds)];
     public Rgb[]? Last;
     public int Writes;
+    /// <summary>While set, a write stays out until the test completes it.</summary>
+    public TaskCompletionSource? Pending;
 
     public ValueTask ApplyAsync(ReadOnlyMemory<Rgb> colors, CancellationToken ct = default)
     {
         Last = colors.ToArray();
         Writes++;
-        return ValueTask.CompletedTask;
+        return Pending is { } pending ? new ValueTask(pending.Task) : ValueTask.CompletedTask;
     }
 }
 
@@ -52,6 +54,16 @@ sealed class OneFanSource : ISensorSource, IFanChannel
     public void Set(double percent) => Percent = percent;
     public void Reset() => Percent = null;
     public void Dispose() { }
+}
+
+/// <summary>Sends requests on to the server, first awaiting the task <c>hold</c> gives for a request (a held or failed reply).</summary>
+sealed class HeldHandler(Func<HttpRequestMessage, Task?> hold) : DelegatingHandler(new HttpClientHandler())
+{
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        if (hold(request) is { } wait) await wait;
+        return await base.SendAsync(request, ct);
+    }
 }
 
 /// <summary>The audio and sensor feeds are process-wide, so the tests that read them run alone.</summary>

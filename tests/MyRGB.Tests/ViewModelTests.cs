@@ -1,8 +1,10 @@
 using System.Net;
 using Avalonia.Headless.XUnit;
+using CloudStub;
 using Avalonia.Threading;
 using MyRGB.App.Services;
 using MyRGB.App.ViewModels;
+using MyRGB.Cloud;
 using MyRGB.Core;
 using MyRGB.Core.Sensors;
 using MyRGB.Core.Vendors;
@@ -58,6 +60,47 @@ public class ViewModelTests : IDisposable
         Assert.True(Until(() => fan.Percent == 35));
         row.QuickCurveCommand.Execute("full");
         Assert.True(Until(() => fan.Percent == 100));
+
+        // After a restart the row still holds the single full-speed point.
+        _host!.Shutdown();
+        vm = await Start(AppHostTests.Options(_dir, sensors: () => fan));
+        Assert.True(Until(() => vm.Cooling.Fans.Count == 1));
+        Assert.Equal([new CurvePoint(25, 100)], vm.Cooling.Fans[0].Points);
+    }
+
+    [AvaloniaFact]
+    public async Task A_battery_that_never_answered_shows_no_figure()
+    {
+        var vm = await Start(AppHostTests.Options(_dir, batteries: () => [new CoreTests.FlakyBattery { Fail = true }]));
+        Assert.True(Until(() => _host!.Batteries.Readings.Count == 1));
+        Thread.Sleep(100);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(vm.OtherBatteries);
+    }
+
+    [AvaloniaFact]
+    public async Task A_search_changed_while_an_earlier_one_is_slow_keeps_the_latest_results()
+    {
+        using var server = new CloudBackendServer(CloudTests.FreePort(), "test-key");
+        var config = new CloudConfig(server.Url, "test-key");
+        using (var authorCloud = new SupabaseCloud(config, Directory.CreateDirectory(Path.Combine(_dir, "author")).FullName))
+        {
+            ICloud author = authorCloud;
+            await author.SignInAsync("google", CancellationToken.None);
+            await author.ShareAsync(CloudTests.Mine("Old Glow"), [], "");
+            await author.ShareAsync(CloudTests.Mine("New Glow"), [], "");
+        }
+        var slow = new TaskCompletionSource();
+        var held = false;
+        var vm = await Start(AppHostTests.Options(_dir, cloud: () => new SupabaseCloud(config, _dir, new HeldHandler(r =>
+            r.RequestUri!.Query.Contains("ilike.*old", StringComparison.OrdinalIgnoreCase) && (held = true) ? slow.Task : null))));
+
+        vm.Community.Search = "old";
+        Assert.True(Until(() => held));
+        vm.Community.Search = "new";
+        Assert.True(Until(() => vm.Community.Items.SingleOrDefault()?.Name == "New Glow"));
+        slow.SetResult();
+        Assert.False(CoreTests.WaitFor(() => { Dispatcher.UIThread.RunJobs(); return vm.Community.Items.Any(i => i.Name == "Old Glow"); }, 1000));
     }
 
     [AvaloniaFact]
