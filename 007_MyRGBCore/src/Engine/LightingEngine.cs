@@ -281,7 +281,7 @@ public sealed class LightingEngine : IDisposable
         public Group[] Groups { get; }
 
         public static RenderPlan Build(IReadOnlyList<IRgbDevice> devices, Preset? preset, EffectRegistry effects,
-            CanvasLayout layout, RenderPlan? previous, bool keepEffects = true)
+            CanvasLayout layout, RenderPlan? previous, bool keepEffects)
         {
             // With no preset or no devices the plan is Empty, so nothing is rendered or pushed.
             if (preset is null || devices.Count == 0) return Empty;
