@@ -79,7 +79,7 @@ public class ViewModelTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task A_search_changed_while_an_earlier_one_is_slow_keeps_the_latest_results()
+    public async Task A_search_changed_while_an_earlier_one_is_slow_keeps_the_latest_results_and_a_share_that_times_out_says_so()
     {
         using var server = new CloudBackendServer(CloudTests.FreePort(), "test-key");
         var config = new CloudConfig(server.Url, "test-key");
@@ -93,7 +93,8 @@ public class ViewModelTests : IDisposable
         var slow = new TaskCompletionSource();
         var held = false;
         var vm = await Start(AppHostTests.Options(_dir, cloud: () => new SupabaseCloud(config, _dir, new HeldHandler(r =>
-            r.RequestUri!.Query.Contains("ilike.*old", StringComparison.OrdinalIgnoreCase) && (held = true) ? slow.Task : null))));
+            r.RequestUri!.AbsolutePath.EndsWith("/shared_presets") ? Task.FromException(new TaskCanceledException())
+            : r.RequestUri.Query.Contains("ilike.*old", StringComparison.OrdinalIgnoreCase) && (held = true) ? slow.Task : null))));
 
         vm.Community.Search = "old";
         Assert.True(Until(() => held));
@@ -101,6 +102,13 @@ public class ViewModelTests : IDisposable
         Assert.True(Until(() => vm.Community.Items.SingleOrDefault()?.Name == "New Glow"));
         slow.SetResult();
         Assert.False(CoreTests.WaitFor(() => { Dispatcher.UIThread.RunJobs(); return vm.Community.Items.Any(i => i.Name == "Old Glow"); }, 1000));
+
+        // A share that times out says so instead of throwing.
+        await _host!.Cloud.SignInAsync("google", CancellationToken.None);
+        _host.Presets.Save(CloudTests.Mine("Mine"));
+        Assert.True(Until(() => vm.Community.ToShare is not null));
+        await vm.Community.ShareCommand.ExecuteAsync(null);
+        Assert.Equal("Couldn't reach the MyRGB service.", vm.Community.ShareStatus);
     }
 
     [AvaloniaFact]
