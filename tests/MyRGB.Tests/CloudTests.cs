@@ -28,8 +28,8 @@ public class CloudTests : IDisposable
         return port;
     }
 
-    SupabaseCloud Cloud(CloudBackendServer server, string name) =>
-        new(new CloudConfig(server.Url, "test-key"), Directory.CreateDirectory(Path.Combine(_dir, name)).FullName);
+    SupabaseCloud Cloud(CloudBackendServer server, string name, HttpMessageHandler? handler = null) =>
+        new(new CloudConfig(server.Url, "test-key"), Directory.CreateDirectory(Path.Combine(_dir, name)).FullName, handler);
 
     internal static Preset Mine(string name) => new() { Id = PresetLibrary.NewId(name), Name = name, EffectId = "static", Settings = new() { ["color"] = "#123456" } };
 
@@ -68,8 +68,9 @@ public class CloudTests : IDisposable
         var blocked = new PresetSync(cloudA, libraryA, Path.Combine(_dir, "not-a-folder"));
         string? reported = null;
         blocked.Synced += (_, error) => reported = error;
-        Assert.StartsWith("Couldn't read or save your presets", await blocked.SyncAsync());
-        Assert.Equal(await blocked.SyncAsync(), reported);
+        var failure = await blocked.SyncAsync();
+        Assert.StartsWith("Couldn't read or save your presets", failure);
+        Assert.Equal(failure, reported);
 
         // Community: share, find by search, count an install, report; only the author deletes.
         await cloudA.ShareAsync(Mine("Neon Glow") with { Id = "x" }, ["#FF00A0"], "  pink  ");
@@ -100,7 +101,7 @@ public class CloudTests : IDisposable
         Assert.Null(cloudA.User);
         Assert.Equal(2, changes);
         // A logout request that times out still signs the user out here.
-        using var stalledCloud = new SupabaseCloud(new CloudConfig(server.Url, "test-key"), Directory.CreateDirectory(Path.Combine(_dir, "d")).FullName,
+        using var stalledCloud = Cloud(server, "d",
             new HeldHandler(r => r.RequestUri!.AbsolutePath.EndsWith("/logout") ? Task.FromException(new TaskCanceledException()) : null));
         ICloud stalled = stalledCloud;
         await stalled.SignInAsync("github", CancellationToken.None);

@@ -1,7 +1,7 @@
 using System.Net;
 using Avalonia.Headless.XUnit;
-using CloudStub;
 using Avalonia.Threading;
+using CloudStub;
 using MyRGB.App.Services;
 using MyRGB.App.ViewModels;
 using MyRGB.Cloud;
