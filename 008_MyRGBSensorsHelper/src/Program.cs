@@ -49,7 +49,7 @@ internal static class Program
             return 1;
         }
 
-        var server = new SensorPipeServer(source, pipeNamePrefix: "MyRGB.Sensors", allowedIdentities: allowedIdentities);
+        var server = new SensorPipeServer(source, pipeName: "MyRGB.Sensors", allowedIdentities: allowedIdentities);
         try
         {
             server.Start();

@@ -11,7 +11,7 @@ namespace MyRGB.Sensors;
 /// place defines the protocol so the two ends cannot drift apart. Every
 /// frame is a 4-byte little-endian length followed by a compact JSON object.
 ///
-/// The records flatten and rename the <see cref="Reading"/>/<see cref="FanReading"/>
+/// The records flatten and rename the <see cref="SensorReading"/>/<see cref="IFanChannel"/>
 /// fields into short keys to keep the frames small.
 /// </summary>
 public static class SensorPipe

@@ -11,7 +11,7 @@ namespace MyRGB.Sensors;
 /// "hello" (version), "read" (readings and fans), "set" (fan id, percent), "reset" (fan id). The
 /// source is used under a lock, since a source is single-threaded.
 /// </summary>
-public sealed class SensorPipeServer(ISensorSource source, string pipeNamePrefix, string[] allowedIdentities) : IDisposable
+public sealed class SensorPipeServer(ISensorSource source, string pipeName, string[] allowedIdentities) : IDisposable
 {
     public static string Version { get; } = typeof(SensorPipeServer).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
@@ -40,13 +40,13 @@ public sealed class SensorPipeServer(ISensorSource source, string pipeNamePrefix
     private NamedPipeServerStream Create()
     {
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream(pipeNamePrefix, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            return new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
         foreach (var identity in allowedIdentities)
             security.AddAccessRule(new PipeAccessRule(new NTAccount(identity), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create(pipeNamePrefix, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+        return NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
     }
 
