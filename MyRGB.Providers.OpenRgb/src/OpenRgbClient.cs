@@ -80,10 +80,10 @@ internal sealed class OpenRgbClient : IAsyncDisposable
             try
             {
                 var data = await client.RequestAsync(0, PacketId.RequestProtocolVersion,
-                    Protocol.UInt32(4u), TimeSpan.FromSeconds(1), ct);
+                    Protocol.UInt32(Protocol.ClientVersion), TimeSpan.FromSeconds(1), ct);
                 // Version 4 is the highest this client offers, so a server claiming more is capped at
                 // 4.
-                client.ProtocolVersion = Math.Min(4u, BitConverter.ToUInt32(data));
+                client.ProtocolVersion = Math.Min(Protocol.ClientVersion, BitConverter.ToUInt32(data));
             }
             catch (TimeoutException)
             {
@@ -207,7 +207,7 @@ internal sealed class OpenRgbClient : IAsyncDisposable
     private async Task ReadLoopAsync()
     {
         Exception? error = null;
-        var header = new byte[16];
+        var header = new byte[Protocol.HeaderSize];
         try
         {
             while (!_cts.IsCancellationRequested)

@@ -77,12 +77,9 @@ internal static class Protocol
         // Encoding.ASCII replaces characters outside ASCII with '?', so the terminator stays the
         // only zero byte unless s itself contains '\0'.
         var a = Encoding.ASCII.GetBytes(s);
-        var offset = 0;
         var buf = new byte[1 + a.Length];
-        ReadOnlySpan<byte> src = a;
-        src.CopyTo(buf.AsSpan(offset, src.Length));
-        offset += src.Length;
-        buf[offset] = 0;
+        a.CopyTo(buf, 0);
+        buf[a.Length] = 0;
         return buf;
     }
 
