@@ -35,7 +35,7 @@ internal sealed class LogitechBatterySource(string path, string name, string har
         if (_feature is not var (feature, index)) return null;
         switch (feature)
         {
-            case 0x1000: // BATTERY_STATUS: {level, next reported, status}
+            case BatteryStatusFeature: // BATTERY_STATUS: {level, next reported, status}
             {
                 var r = await hidpp.Call(index, 0, [], ct);
                 if (r is null) return null;
@@ -43,7 +43,7 @@ internal sealed class LogitechBatterySource(string path, string name, string har
                 var status = r[2]; // 1 and 2: charging
                 return new BatteryStatus(level, status is 1 or 2, false);
             }
-            case 0x1004: // UNIFIED_BATTERY: {level, charging, external power, status}
+            case UnifiedBatteryFeature: // UNIFIED_BATTERY: {level, charging, external power, status}
             {
                 var r = await hidpp.Call(index, 1, [], ct);
                 if (r is null) return null;
