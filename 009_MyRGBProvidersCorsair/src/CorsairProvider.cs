@@ -49,7 +49,7 @@ public sealed class CorsairProvider : IDeviceProvider, IAsyncDisposable
                     HidDevices.Find(VanguardPath).FirstOrDefault(i => i.UsagePage == VendorUsagePage && i.OutputReportLength == Bragi.ReportLength), ct);
                 if (iface == null)
                 {
-                    Set(ProviderStatus.Ready, "no devices");
+                    Set(ProviderStatus.Connected, "no devices");
                     return [];
                 }
                 try
@@ -68,7 +68,7 @@ public sealed class CorsairProvider : IDeviceProvider, IAsyncDisposable
             }
 
             // A live keyboard is reused across scans without reopening.
-            Set(ProviderStatus.Ready, "1 device");
+            Set(ProviderStatus.Connected, "1 device");
             return [_keyboard];
         }
         finally { _gate.Release(); }

@@ -168,7 +168,7 @@ internal sealed class KeyboardControls : IAsyncDisposable
         // One command per detent, so a wheel report of -3 sends three brightness-down commands.
         for (var i = 0; i < Math.Abs(steps); i++)
         {
-          _command(steps > 0 ? DeviceCommand.DialBrightnessUp : DeviceCommand.DialBrightnessDown);
+          _command(steps > 0 ? DeviceCommand.BrightnessNudgeUp : DeviceCommand.BrightnessNudgeDown);
         }
         break;
       case Control.VolumeSteps:
@@ -187,7 +187,7 @@ internal sealed class KeyboardControls : IAsyncDisposable
         break;
 
       case Control.NextProfile:
-        _command(DeviceCommand.NextProfile);
+        _command(DeviceCommand.NextPreset);
         break;
 
       case Control.BrightnessDown:
@@ -201,7 +201,7 @@ internal sealed class KeyboardControls : IAsyncDisposable
       case Control.DialMode:
         // Switches the wheel between volume and brightness.
         _dialBrightness = !_dialBrightness;
-        _command(_dialBrightness ? DeviceCommand.DialBrightnessOn : DeviceCommand.DialBrightnessOff);
+        _command(_dialBrightness ? DeviceCommand.DialControlsBrightness : DeviceCommand.DialControlsVolume);
         break;
     }
   }

@@ -69,7 +69,7 @@ public sealed class HardwareSensors : ISensorSource, IDisposable
                 // Integer-looking but floating division: 8192 MB becomes 8 GB, 12288 MB becomes 12
                 // GB.
                 value = b / 1024;
-                kind = SensorKind.Gb;
+                kind = SensorKind.Data;
             }
             readings.Add(new SensorReading(
                 s.Identifier.ToString()!, category, hw.Name, s.Name, kind, value,
@@ -153,11 +153,11 @@ public sealed class HardwareSensors : ISensorSource, IDisposable
     {
         // Per-core clocks of zero or null are excluded so parked cores don't drag the average
         // down; with no valid core, no cpu.clock reading is added.
-        var cores = readings.Where(r => r is { Category: SensorCategory.Cpu, Kind: SensorKind.Mhz }
+        var cores = readings.Where(r => r is { Category: SensorCategory.Cpu, Kind: SensorKind.Clock }
             && r.Name.StartsWith("CPU Core") && r.Value > 0).Select(r => r.Value!.Value).ToList();
         if (cores.Count > 0)
             readings.Add(new SensorReading("myrgb/cpu/clock", SensorCategory.Cpu, "CPU", "Clock",
-                SensorKind.Mhz, cores.Average(), "cpu.clock"));
+                SensorKind.Clock, cores.Average(), "cpu.clock"));
 
         // Total memory is derived as used plus available, for example 11.5 GB used and 20.5 GB
         // available give 32 GB; it is added only when both readings are present and not from the
@@ -167,7 +167,7 @@ public sealed class HardwareSensors : ISensorSource, IDisposable
             && !r.Hardware.Contains("Virtual"))?.Value;
         if (used is { } a && available is { } b)
             readings.Add(new SensorReading("myrgb/memory/total", SensorCategory.Memory, "Memory", "Memory Total",
-                SensorKind.Gb, a + b, "mem.total"));
+                SensorKind.Data, a + b, "mem.total"));
     }
 
     private static void AddDrives(List<SensorReading> readings)
@@ -186,11 +186,11 @@ public sealed class HardwareSensors : ISensorSource, IDisposable
                 var total = d.TotalSize / 1_000_000_000.0;
                 var used = (d.TotalSize - d.TotalFreeSpace) / 1_000_000_000.0;
                 readings.Add(new SensorReading($"myrgb/drive/{letter}/load", SensorCategory.Storage, name, "Used",
-                    SensorKind.Percent, used / total * 100, null));
+                    SensorKind.Load, used / total * 100, null));
                 readings.Add(new SensorReading($"myrgb/drive/{letter}/used", SensorCategory.Storage, name, "Used space",
-                    SensorKind.Gb, used, null));
+                    SensorKind.Data, used, null));
                 readings.Add(new SensorReading($"myrgb/drive/{letter}/total", SensorCategory.Storage, name, "Size",
-                    SensorKind.Gb, total, null));
+                    SensorKind.Data, total, null));
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
@@ -225,8 +225,8 @@ public sealed class HardwareSensors : ISensorSource, IDisposable
         // this sample.
         _rx = rx; _tx = tx; _netAt = now;
         // Network readings are always emitted, with a null value when no rate is available.
-        readings.Add(new SensorReading("myrgb/net/down", SensorCategory.Network, "Network", "Download", SensorKind.BytesPerSec, down, "net.down"));
-        readings.Add(new SensorReading("myrgb/net/up", SensorCategory.Network, "Network", "Upload", SensorKind.BytesPerSec, up, "net.up"));
+        readings.Add(new SensorReading("myrgb/net/down", SensorCategory.Network, "Network", "Download", SensorKind.Throughput, down, "net.down"));
+        readings.Add(new SensorReading("myrgb/net/up", SensorCategory.Network, "Network", "Upload", SensorKind.Throughput, up, "net.up"));
     }
 
     private static SensorCategory Categorize(HardwareType type) => type switch
@@ -242,15 +242,15 @@ public sealed class HardwareSensors : ISensorSource, IDisposable
 
     private static SensorKind Kind(LibreHardwareMonitor.Hardware.SensorType type) => type switch
     {
-        LibreHardwareMonitor.Hardware.SensorType.Temperature => SensorKind.Celsius,
-        LibreHardwareMonitor.Hardware.SensorType.Load => SensorKind.Percent,
-        LibreHardwareMonitor.Hardware.SensorType.Clock => SensorKind.Mhz,
-        LibreHardwareMonitor.Hardware.SensorType.Fan => SensorKind.Rpm,
-        LibreHardwareMonitor.Hardware.SensorType.Control => SensorKind.Duty,
-        LibreHardwareMonitor.Hardware.SensorType.Power => SensorKind.Watts,
-        LibreHardwareMonitor.Hardware.SensorType.Data or LibreHardwareMonitor.Hardware.SensorType.SmallData => SensorKind.Gb,
-        LibreHardwareMonitor.Hardware.SensorType.Throughput => SensorKind.BytesPerSec,
-        LibreHardwareMonitor.Hardware.SensorType.Voltage => SensorKind.Volts,
+        LibreHardwareMonitor.Hardware.SensorType.Temperature => SensorKind.Temperature,
+        LibreHardwareMonitor.Hardware.SensorType.Load => SensorKind.Load,
+        LibreHardwareMonitor.Hardware.SensorType.Clock => SensorKind.Clock,
+        LibreHardwareMonitor.Hardware.SensorType.Fan => SensorKind.Fan,
+        LibreHardwareMonitor.Hardware.SensorType.Control => SensorKind.Control,
+        LibreHardwareMonitor.Hardware.SensorType.Power => SensorKind.Power,
+        LibreHardwareMonitor.Hardware.SensorType.Data or LibreHardwareMonitor.Hardware.SensorType.SmallData => SensorKind.Data,
+        LibreHardwareMonitor.Hardware.SensorType.Throughput => SensorKind.Throughput,
+        LibreHardwareMonitor.Hardware.SensorType.Voltage => SensorKind.Voltage,
         _ => SensorKind.Other,
     };
 

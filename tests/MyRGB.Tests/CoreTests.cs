@@ -120,8 +120,8 @@ public class CoreTests
         Assert.Equal(20, FanCurve.Evaluate(points, 30));
         Assert.Equal(60, FanCurve.Evaluate(points, 60));
         Assert.Equal(100, FanCurve.Evaluate(points, 90));
-        var gentle = FanCurve.Generate(40, 80, 10, FanCurve.CurveShape.Balanced);
-        var steep = FanCurve.Generate(40, 80, 10, FanCurve.CurveShape.Aggressive);
+        var gentle = FanCurve.Generate(40, 80, 10, FanCurve.CurveShape.Gentle);
+        var steep = FanCurve.Generate(40, 80, 10, FanCurve.CurveShape.Steep);
         Assert.True(FanCurve.Evaluate(gentle, 60) < FanCurve.Evaluate(steep, 60));
 
         var temps = new Dictionary<string, double?> { ["gpu.temp"] = 60, ["cpu.temp"] = 50 };
@@ -161,9 +161,9 @@ public class CoreTests
         public bool GpuGone;
         public IReadOnlyList<SensorReading> Read() =>
         [
-            new("cpu/temp", SensorCategory.Cpu, "CPU", "Package", SensorKind.Celsius, 40, SensorKeys.CpuTemp),
+            new("cpu/temp", SensorCategory.Cpu, "CPU", "Package", SensorKind.Temperature, 40, SensorKeys.CpuTemp),
             .. GpuGone ? [] : new SensorReading[] { new("gpu/temp", SensorCategory.Gpu, "GPU", "Core", SensorKind.Temperature, 60, SensorKeys.GpuTemp) },
-            new("cpu/load", SensorCategory.Cpu, "CPU", "Total", SensorKind.Percent, 25, SensorKeys.CpuLoad),
+            new("cpu/load", SensorCategory.Cpu, "CPU", "Total", SensorKind.Load, 25, SensorKeys.CpuLoad),
         ];
         public void Dispose() { }
     }

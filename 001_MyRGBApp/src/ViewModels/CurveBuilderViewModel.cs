@@ -37,13 +37,13 @@ public sealed partial class CurveBuilderViewModel : ObservableObject
     [ObservableProperty] private double _start = 40;
     [ObservableProperty] private double _full = 75;
     [ObservableProperty] private double _min;
-    [ObservableProperty] private CurveShape _shape = CurveShape.Balanced;
+    [ObservableProperty] private CurveShape _shape = CurveShape.Gentle;
     [ObservableProperty] private double _currentTemp;
     [ObservableProperty] private System.Collections.Generic.IReadOnlyList<CurvePoint> _preview = Balanced;
 
     [ObservableProperty] private string _shapeName = "";
 
-    public static System.Collections.Generic.IReadOnlyList<CurveShape> Shapes { get; } = [CurveShape.Linear, CurveShape.Balanced, CurveShape.Aggressive];
+    public static System.Collections.Generic.IReadOnlyList<CurveShape> Shapes { get; } = [CurveShape.Linear, CurveShape.Gentle, CurveShape.Steep];
 
     /// <summary>Shapes the user chose to remember, shared across every builder;
     /// surviving a restart is why they live in settings, not in the window.</summary>

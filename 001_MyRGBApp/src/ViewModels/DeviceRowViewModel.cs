@@ -33,7 +33,7 @@ public sealed partial class DeviceRowViewModel : ObservableObject
     public string? HardwareKey => _device.HardwareKey;
     public Geometry Icon => _device.Type switch
     {
-        DeviceType.Keyboard or DeviceType.Keypad or DeviceType.Mouse or DeviceType.MouseMat or DeviceType.Gamepad => NavIcons.Devices,
+        DeviceType.Keyboard or DeviceType.Keypad or DeviceType.Mouse or DeviceType.Mousemat or DeviceType.Gamepad => NavIcons.Devices,
         DeviceType.Cooler or DeviceType.Case => NavIcons.Cooling,
         DeviceType.Headset or DeviceType.HeadsetStand or DeviceType.Speaker or DeviceType.Microphone => NavIcons.Monitoring,
         _ => NavIcons.Layout,

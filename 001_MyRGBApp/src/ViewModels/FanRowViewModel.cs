@@ -147,7 +147,7 @@ public sealed partial class FanRowViewModel : ObservableObject
             FanId        = Id,
             Mode         = Mode switch { FixedMode => FanMode.Fixed, CurveMode => FanMode.Curve, _ => FanMode.Auto },
             FixedPercent = FixedPercent,
-            SensorKey    = Sensor?.Key ?? SensorKeys.Gpu,
+            SensorKey    = Sensor?.Key ?? SensorKeys.GpuTemp,
             Points       = Points.ToList(),
         });
     }

@@ -470,8 +470,8 @@ public sealed partial class MainViewModel : ObservableObject
         DeviceType.Mouse => 1,
         DeviceType.Mousemat => 2,
         DeviceType.Headset => 3,
-        DeviceType.MotherboardZone or DeviceType.Headphones or DeviceType.Speaker or DeviceType.RamModule or DeviceType.DramModule => 4,
-        DeviceType.Fan or DeviceType.Controller => 5,
+        DeviceType.Motherboard or DeviceType.Headphones or DeviceType.Speaker or DeviceType.Memory or DeviceType.DramModule => 4,
+        DeviceType.Cooler or DeviceType.LedStrip => 5,
         DeviceType.Chipset or DeviceType.Gpu or DeviceType.Storage => 6,
         DeviceType.Temperature => 7,
         // Hardware-info devices from Windows: known but nothing to configure, so below even sensors.

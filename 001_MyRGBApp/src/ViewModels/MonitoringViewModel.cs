@@ -198,8 +198,8 @@ public sealed partial class MonitoringViewModel : ObservableObject
         SensorKind.Clock => $"{v:0} MHz",
         SensorKind.Fan => $"{v:0} RPM",
         SensorKind.Power => $"{v:0.0} W",
-        SensorKind.Memory => $"{v:0.0} GB",
-        SensorKind.Rate => Rate(v) is var (n, u) ? $"{n} {u}" : "–",
+        SensorKind.Data => $"{v:0.0} GB",
+        SensorKind.Throughput => Rate(v) is var (n, u) ? $"{n} {u}" : "–",
         SensorKind.Voltage => $"{v:0.000} V",
         _ => v.ToString("0.##", CultureInfo.CurrentCulture)
     };

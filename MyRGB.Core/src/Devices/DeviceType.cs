@@ -14,7 +14,7 @@ public enum DeviceType
     LedStrip = 5,
     Keyboard = 6,
     Mouse = 7,
-    MouseMat = 8,
+    Mousemat = 8,
     Headset = 9,
     HeadsetStand = 10,
     Gamepad = 11,
@@ -26,8 +26,6 @@ public enum DeviceType
     Keypad = 17,
     Monitor = 18,
 
-    // The names OpenRGB and the device list use; aliases share the value they mean.
-    Mousemat = MouseMat, Other = Accessory, MotherboardZone = Motherboard, RamModule = Memory,
-    Fan = Cooler, Controller = LedStrip, Headphones = 19, DramModule = 20, Chipset = 21,
-    Storage = 22, Temperature = 23, System = 24, MassStorage = 25,
+    // Kinds the device list orders, though no provider reports them.
+    Headphones = 19, DramModule = 20, Chipset = 21, Storage = 22, Temperature = 23, System = 24, MassStorage = 25,
 }

@@ -22,10 +22,6 @@ public enum DeviceCommand
     DialControlsVolume,
     /// <summary>The dial controls the lighting brightness.</summary>
     DialControlsBrightness,
-
-    // The keyboard reader's names for the same commands.
-    DialBrightnessUp = BrightnessNudgeUp, DialBrightnessDown = BrightnessNudgeDown, NextProfile = NextPreset,
-    DialBrightnessOn = DialControlsBrightness, DialBrightnessOff = DialControlsVolume,
 }
 
 /// <summary>

@@ -14,7 +14,5 @@ public enum ProviderStatus
     Stopped,
     Connecting,
     Connected,
-    /// <summary>The same as Connected.</summary>
-    Ready = Connected,
     Error,
 }

@@ -168,7 +168,7 @@ public sealed class CanvasLayout
             DeviceType.Keyboard => (0.22, 0.56 + sameKindCount * 0.05, 0.46, 0.20),
             DeviceType.Keypad => (0.08, 0.60, 0.11, 0.14),
             DeviceType.Mouse => (0.75 + sameKindCount * 0.08, 0.60, 0.06, 0.12),
-            DeviceType.MouseMat => (0.71, 0.54, 0.18, 0.26),
+            DeviceType.Mousemat => (0.71, 0.54, 0.18, 0.26),
             DeviceType.HeadsetStand => (0.90, 0.48, 0.07, 0.24),
             DeviceType.Headset => (0.04 + sameKindCount * 0.1, 0.54, 0.10, 0.16),
             DeviceType.Speaker => (0.04 + sameKindCount * 0.84, 0.78, 0.08, 0.18),

@@ -23,9 +23,6 @@ public static class FanCurve
 
         /// <summary>Reaches full speed early, for cards that must not run hot.</summary>
         Steep,
-
-        /// <summary>The curve builder's names for the same shapes.</summary>
-        Balanced = Gentle, Aggressive = Steep,
     }
 
     public static double Evaluate(IReadOnlyList<CurvePoint> points, double temp)

@@ -21,8 +21,4 @@ public enum SensorKind
     Voltage,
     /// <summary>Anything not otherwise categorized.</summary>
     Other,
-
-    // The names the sensor reader and the monitoring page use for the same kinds.
-    Celsius = Temperature, Percent = Load, Mhz = Clock, Rpm = Fan, Duty = Control, Watts = Power,
-    Gb = Data, Memory = Data, BytesPerSec = Throughput, Rate = Throughput, Volts = Voltage,
 }

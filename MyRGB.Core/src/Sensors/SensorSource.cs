@@ -17,7 +17,6 @@ public static class SensorKeys
     /// </summary>
     public const string AvgTemp = "avg.temp";
     public const string GpuTemp = "gpu.temp";
-    public const string Gpu = GpuTemp;
     public const string GpuHotspot = "gpu.hotspot";
     public const string GpuMemoryTemp = "gpu.memtemp";
     public const string GpuLoad = "gpu.load";
