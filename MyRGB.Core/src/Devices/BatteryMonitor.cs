@@ -149,7 +149,6 @@ public sealed class BatteryMonitor : IAsyncDisposable
                 }
 
                 next[source.HardwareKey] = reading;
-                status = null;
             }
 
             // Status is a record, so != compares values. A reading whose only change is its time

@@ -17,7 +17,7 @@ public sealed record DevicePlacement(string DeviceId, double X, double Y, double
         var shape = LedShapes.Of(leds);
         // Taller than 16:9 portrait, e.g. width 90 and height 170: 170 / 1.78 is about 95.6, which
         // is above 90.
-        var tall = Height / (16.0 / 9.0) > Width;
+        var tall = Height / CanvasLayout.Aspect > Width;
         return shape switch
         {
             LedShape.Row => tall,

@@ -42,8 +42,8 @@ public static class LedShapes
         // Spreads under 0.001 count as none, so small rounding noise in positions does not change
         // the shape.
         var sideBySide = !(maxX - minX < 0.001f);
-        var bendDown = !(maxY - minY < 0.001f);
-        return (sideBySide, bendDown) switch
+        var stacked = !(maxY - minY < 0.001f);
+        return (sideBySide, stacked) switch
         {
             (false, false) => LedShape.Point,
             (true, false) => LedShape.Row,

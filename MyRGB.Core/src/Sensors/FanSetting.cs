@@ -15,7 +15,7 @@ public sealed record FanSetting
     /// <summary>The temperature this fan follows, and the one the whole-machine
     /// guard watches. Defaults to the graphics card: that is what people
     /// overclock and undervolt.</summary>
-    public string SensorKey { get; init; } = "gpu.temp";
+    public string SensorKey { get; init; } = SensorKeys.GpuTemp;
 
     /// <summary>The fan's own curve. Kept per fan so retuning one channel never
     /// changes another.</summary>

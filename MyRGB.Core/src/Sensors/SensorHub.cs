@@ -147,7 +147,7 @@ public sealed class SensorHub : IDisposable
             // empty list.
             latest = [.. latest, new SensorReading(
                 "myrgb/avg/temp", SensorCategory.Other, "All sensors", "Average temperature",
-                SensorKind.Temperature, temps.Average(), "avg.temp")];
+                SensorKind.Temperature, temps.Average(), SensorKeys.AvgTemp)];
         }
 
         lock (_gate)

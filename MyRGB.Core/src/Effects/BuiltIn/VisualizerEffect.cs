@@ -66,10 +66,10 @@ internal sealed class VisualizerEffect : Effect
             // Binning snaps i down to its slice start, so with size 3, i = 4 starts at 3.
             // Smoothing centres the window, so i = 4 starts at 3 too, but i = 5 starts at 4.
             var start = smooth ? Math.Max(0, i - size / 2) : i / size * size;
-            // Both branches use the same end; only the start differs. The clamp shortens the last
+            // Either way the window runs size bands from its start. The clamp shortens the last
             // window, and dividing by end - start rather than size keeps the edge bars from
             // dimming.
-            var end = Math.Min(bands.Length, smooth ? start + size : start + size);
+            var end = Math.Min(bands.Length, start + size);
             float sum = 0;
             for (var j = start; j < end; j++) sum += bands[j];
             output[i] = sum / (end - start);
@@ -111,7 +111,7 @@ internal sealed class VisualizerEffect : Effect
     /// Each slot holds the displayed level of one of up to 32 bands, kept between frames for decay
     /// and smoothing.
     /// </summary>
-    private readonly float[] _shown = new float[32];
+    private readonly float[] _shown = new float[Audio.AudioFrame.BandCount];
 
     public override void Render(in FrameContext frame, ReadOnlySpan<LedPoint> leds, Span<Rgb> output)
     {
