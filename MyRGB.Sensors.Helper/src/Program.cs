@@ -49,7 +49,7 @@ internal static class Program
             return 1;
         }
 
-        var server = new SensorPipeServer(source, pipeName: "MyRGB.Sensors", allowedIdentities: allowedIdentities);
+        var server = new SensorPipeServer(source, pipeName: SensorPipe.PipeName, allowedIdentities: allowedIdentities);
         try
         {
             server.Start();
@@ -61,7 +61,7 @@ internal static class Program
         }
         finally
         {
-            server?.Dispose();
+            server.Dispose();
         }
     }
 
