@@ -31,7 +31,7 @@ internal sealed partial class CorsairKeyboard : IRgbDevice, IDeviceCommands, IAs
     private readonly CancellationTokenSource _cts = new();
     private readonly Task _reader;
     private readonly byte[] _frame = new byte[Bragi.ReportLength];
-    private readonly byte[] _rgb = new byte[411];
+    private readonly byte[] _rgb = new byte[VanguardPro96Layout.SlotCount * 3];
     private byte _session;
     private bool _lightingOpen;
     private KeyboardControls? _controls;

@@ -49,7 +49,7 @@ internal sealed class KeyboardControls : IAsyncDisposable
 
     // Reading starts as soon as the object exists, so every field the loop uses must be set before
     // this line.
-    _reader = Task.Run(delegate { return ReadLoopAsync(); });
+    _reader = Task.Run(ReadLoopAsync);
   }
 
   /// <summary>
@@ -104,14 +104,14 @@ internal sealed class KeyboardControls : IAsyncDisposable
 
         // Each Edge call also stores the new state, so a key held across many reports fires once,
         // and releasing it, even by clearing the gate bit, rearms it.
-        Edge(ref keys.Wheel, (report[21] & 0x02) != 0, Control.Mute, ref actions);
+        Edge(ref keys.Wheel, (report[21] & 0x02) != 0, Control.Mute, actions);
 
-        Edge(ref keys.F1, dial && (report[12] & 0x04) != 0, Control.ScrollLock, ref actions);
-        Edge(ref keys.F2, dial && (report[12] & 0x08) != 0, Control.NextProfile, ref actions);
-        Edge(ref keys.F3, dial && (report[12] & 0x10) != 0, Control.BrightnessDown, ref actions);
-        Edge(ref keys.F4, dial && (report[12] & 0x20) != 0, Control.BrightnessUp, ref actions);
+        Edge(ref keys.F1, dial && (report[12] & 0x04) != 0, Control.ScrollLock, actions);
+        Edge(ref keys.F2, dial && (report[12] & 0x08) != 0, Control.NextProfile, actions);
+        Edge(ref keys.F3, dial && (report[12] & 0x10) != 0, Control.BrightnessDown, actions);
+        Edge(ref keys.F4, dial && (report[12] & 0x20) != 0, Control.BrightnessUp, actions);
 
-        Edge(ref keys.F12, dial && (report[13] & 0x20) != 0, Control.DialMode, ref actions);
+        Edge(ref keys.F12, dial && (report[13] & 0x20) != 0, Control.DialMode, actions);
       }
     }
 
@@ -232,7 +232,7 @@ internal sealed class KeyboardControls : IAsyncDisposable
   }
 
   // Adds the control when its key goes from released to pressed.
-  private static void Edge(ref bool was, bool now, Control control, ref List<(Control, int)> c)
+  private static void Edge(ref bool was, bool now, Control control, List<(Control, int)> c)
   {
     // Edge actions carry 0 steps; only VolumeSteps uses the count.
     if (now && !was)
