@@ -15,14 +15,14 @@ public sealed class SpectrumAnalyzer
     public const int FftSize = 2048;
     public const int Hop = 1024;
 
-    private const int Bands = 32;
+    private const int Bands = AudioFrame.BandCount;
     private const double MinHz = 40, MaxHz = 16_000;
 
     private readonly float[] _ring = new float[FftSize];
     private readonly double[] _re = new double[FftSize], _im = new double[FftSize];
     private readonly double[] _window = new double[FftSize];
-    private readonly (int Lo, int Hi)[] _bands = new (int, int)[SpectrumAnalyzer.Bands];
-    private readonly float[] _shown = new float[SpectrumAnalyzer.Bands];
+    private readonly (int Lo, int Hi)[] _bands = new (int, int)[Bands];
+    private readonly float[] _shown = new float[Bands];
     private readonly double[] _bassHistory = new double[48];
     private readonly double _hopSeconds;
 
@@ -145,9 +145,9 @@ public sealed class SpectrumAnalyzer
         double rms = Math.Sqrt(rms2 / FftSize);
         // Floor of 0.005 RMS: quieter input reads as a low level, not full scale.
         _levelPeak = Math.Max(rms, Math.Max(_levelPeak * 0.997, 0.005));
-        float target2 = (float)Math.Clamp(rms / _levelPeak, 0, 1);
+        float levelTarget = (float)Math.Clamp(rms / _levelPeak, 0, 1);
         // Level jumps up at once and decays 20% of the gap each frame.
-        _level = target2 > _level ? target2 : _level + (target2 - _level) * 0.2f;
+        _level = levelTarget > _level ? levelTarget : _level + (levelTarget - _level) * 0.2f;
 
         // Beat: the frame's bass power clearly above its own recent average, and past the
         // refractory window.
