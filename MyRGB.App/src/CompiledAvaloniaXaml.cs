@@ -43,19 +43,19 @@ public static class XamlIlHelpers
     private static IPropertyInfo Property<T, TValue>(string name, Func<T, TValue> get) =>
         new ClrPropertyInfo(name, o => get((T)o), null, typeof(TValue));
 
-    public static IPropertyInfo bae() => Property<ThreadLoad, double>(nameof(ThreadLoad.Percent), t => t.Percent);
-    public static IPropertyInfo baj() => Property<DriveViewModel, string>(nameof(DriveViewModel.Name), d => d.Name);
-    public static IPropertyInfo bam() => Property<DriveViewModel, string>(nameof(DriveViewModel.Detail), d => d.Detail);
-    public static IPropertyInfo bap() => Property<DriveViewModel, double>(nameof(DriveViewModel.Percent), d => d.Percent);
-    public static IPropertyInfo bax() => Property<SensorRow, string>(nameof(SensorRow.Hardware), r => r.Hardware);
-    public static IPropertyInfo bba() => Property<SensorRow, string>(nameof(SensorRow.Name), r => r.Name);
-    public static IPropertyInfo bbd() => Property<SensorRow, string>(nameof(SensorRow.Value), r => r.Value);
+    public static IPropertyInfo ThreadLoadPercent() => Property<ThreadLoad, double>(nameof(ThreadLoad.Percent), t => t.Percent);
+    public static IPropertyInfo DriveName() => Property<DriveViewModel, string>(nameof(DriveViewModel.Name), d => d.Name);
+    public static IPropertyInfo DriveDetail() => Property<DriveViewModel, string>(nameof(DriveViewModel.Detail), d => d.Detail);
+    public static IPropertyInfo DrivePercent() => Property<DriveViewModel, double>(nameof(DriveViewModel.Percent), d => d.Percent);
+    public static IPropertyInfo SensorRowHardware() => Property<SensorRow, string>(nameof(SensorRow.Hardware), r => r.Hardware);
+    public static IPropertyInfo SensorRowName() => Property<SensorRow, string>(nameof(SensorRow.Name), r => r.Name);
+    public static IPropertyInfo SensorRowValue() => Property<SensorRow, string>(nameof(SensorRow.Value), r => r.Value);
 }
 
 public static class XamlDynamicSetters
 {
     /// <summary>Sets a text block's font from a resource value, which may still be unresolved.</summary>
-    public static void bpi(TextBlock target, object? value)
+    public static void SetFontFamily(TextBlock target, object? value)
     {
         if (value is FontFamily family) target.FontFamily = family;
     }

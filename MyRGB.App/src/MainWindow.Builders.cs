@@ -10,32 +10,32 @@ namespace MyRGB.App;
 
 public partial class MainWindow : Window
 {
-    private static readonly IServiceProvider Services = XamlClosure_1.CreateContext(null);
+    private static readonly IServiceProvider Services = TemplateBuilders.CreateContext(null);
 
     // The templates the window's lists use, each made by its builder.
     public static IDataTemplate AlertItems => AlertTemplate;
     public static ITemplate<Panel?> WrapItems => WrapItemsPanel;
     public static ITemplate<Panel?> SingleRowItems { get; } = CreateSingleRowItemsPanel();
     public static IDataTemplate DeviceTiles { get; } = new FuncDataTemplate<object>((_, _) => BuildDeviceTile());
-    public static IDataTemplate PresetCards { get; } = new FuncDataTemplate<object>((_, _) => BuildEffectCard());
-    public static ITemplate<Panel?> EffectPanel { get; } = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_1.Build_13(Services));
-    public static IDataTemplate EffectCards { get; } = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_14(Services));
-    public static IDataTemplate DeviceCards { get; } = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_19(Services));
-    public static IDataTemplate ThreadMeters { get; } = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_27(Services));
-    public static IDataTemplate DriveRows { get; } = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_28(Services));
-    public static IDataTemplate SensorRows { get; } = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_29(Services));
-    public static ITemplate<Panel?> GaugePanel { get; } = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_1.Build_30(Services));
-    public static ITemplate<Panel?> FanPanel { get; } = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_1.Build_33(Services));
-    public static IDataTemplate FanCards { get; } = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_34(Services));
-    public static IDataTemplate VendorCards { get; } = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_35(Services));
+    public static IDataTemplate PresetCards { get; } = new FuncDataTemplate<object>((_, _) => BuildPresetCard());
+    public static ITemplate<Panel?> EffectPanel { get; } = new FuncTemplate<Panel?>(() => (Panel)TemplateBuilders.BuildEffectPanel(Services));
+    public static IDataTemplate EffectCards { get; } = new FuncDataTemplate<object>((_, _) => (Control)TemplateBuilders.BuildEffectCard(Services));
+    public static IDataTemplate DeviceCards { get; } = new FuncDataTemplate<object>((_, _) => (Control)TemplateBuilders.BuildDeviceCard(Services));
+    public static IDataTemplate ThreadMeters { get; } = new FuncDataTemplate<object>((_, _) => (Control)TemplateBuilders.BuildThreadMeter(Services));
+    public static IDataTemplate DriveRows { get; } = new FuncDataTemplate<object>((_, _) => (Control)TemplateBuilders.BuildDriveRow(Services));
+    public static IDataTemplate SensorRows { get; } = new FuncDataTemplate<object>((_, _) => (Control)TemplateBuilders.BuildSensorRow(Services));
+    public static ITemplate<Panel?> GaugePanel { get; } = new FuncTemplate<Panel?>(() => (Panel)TemplateBuilders.BuildGaugePanel(Services));
+    public static ITemplate<Panel?> FanPanel { get; } = new FuncTemplate<Panel?>(() => (Panel)TemplateBuilders.BuildFanPanel(Services));
+    public static IDataTemplate FanCards { get; } = new FuncDataTemplate<object>((_, _) => (Control)TemplateBuilders.BuildFanCard(Services));
+    public static IDataTemplate VendorCards { get; } = new FuncDataTemplate<object>((_, _) => (Control)TemplateBuilders.BuildVendorCard(Services));
     public static IDataTemplate Swatches => SwatchTemplate;
     public static ITemplate<Panel?> SwatchPanel => SwatchPanelTemplate;
 
     /// <summary>Each parameter gets the editor of its kind; never recycled, since kinds differ.</summary>
     public static IDataTemplate ParameterEditors { get; } = new FuncDataTemplate<object>((item, _) => item switch
     {
-        ColorParameterViewModel => (Control)XamlClosure_1.Build_15(Services),
-        NumberParameterViewModel => (Control)XamlClosure_1.Build_16(Services),
+        ColorParameterViewModel => (Control)TemplateBuilders.BuildColorEditor(Services),
+        NumberParameterViewModel => (Control)TemplateBuilders.BuildNumberEditor(Services),
         _ => ChoiceEditor(),
     }, supportsRecycling: false);
 
@@ -57,10 +57,10 @@ public partial class MainWindow : Window
         return row;
     }
 
-    private partial class XamlClosure_1
+    private partial class TemplateBuilders
     {
         /// <summary>A zone's LED count on a device card: the count and an Apply button.</summary>
-        public static object Build_20(IServiceProvider services)
+        public static object BuildZoneRow(IServiceProvider services)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 2) };
             var name = new TextBlock { VerticalAlignment = VerticalAlignment.Center, MinWidth = 90 };
@@ -87,10 +87,10 @@ public partial class MainWindow : Window
         }
 
         // The vendor card's lists use the app's shared templates from App.axaml.
-        public static object Build_36(IServiceProvider services) => ((ITemplate<Panel?>)Resource("WrapItemsPanel")).Build()!;
-        public static object Build_37(IServiceProvider services) => ((IDataTemplate)Resource("BadgeItemTemplate")).Build(null)!;
-        public static object Build_38(IServiceProvider services) => ((IDataTemplate)Resource("BulletItemTemplate")).Build(null)!;
-        public static object Build_39(IServiceProvider services) => ((IDataTemplate)Resource("PluginItemTemplate")).Build(null)!;
+        public static object BuildWrapItemsPanel(IServiceProvider services) => ((ITemplate<Panel?>)Resource("WrapItemsPanel")).Build()!;
+        public static object BuildBadgeItem(IServiceProvider services) => ((IDataTemplate)Resource("BadgeItemTemplate")).Build(null)!;
+        public static object BuildBulletItem(IServiceProvider services) => ((IDataTemplate)Resource("BulletItemTemplate")).Build(null)!;
+        public static object BuildPluginItem(IServiceProvider services) => ((IDataTemplate)Resource("PluginItemTemplate")).Build(null)!;
 
         /// <summary>A build context for these templates; resources resolve through the application.</summary>
         internal static CompiledAvaloniaXaml.XamlIlContext.Context<MainWindow> CreateContext(IServiceProvider? services) => new(services);

@@ -14,13 +14,13 @@ namespace MyRGB.App;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds one device card; its bindings resolve against the device item the card is shown
         /// for.
         /// </summary>
-        public static object Build_19(IServiceProvider services)
+        public static object BuildDeviceCard(IServiceProvider services)
         {
             var card = new Border
             {
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
             zones.Margin = new Thickness(0, 4, 0, 0);
             // The template ignores the item and the namespace scope and builds a fresh control per
             // zone; the ItemsControl sets each one's DataContext to its ZoneSizeViewModel.
-            zones.ItemTemplate = new FuncDataTemplate<ZoneSizeViewModel>((_, _) => (Control)Build_20(services));
+            zones.ItemTemplate = new FuncDataTemplate<ZoneSizeViewModel>((_, _) => (Control)BuildZoneRow(services));
             info.Children.Add(zones);
 
             // Actions

@@ -12,9 +12,9 @@ namespace MyRGB.App;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class TemplateBuilders
     {
-        public static object Build_33(global::System.IServiceProvider P_0)
+        public static object BuildFanPanel(IServiceProvider services)
         {
             return new WrapPanel();
         }
@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         /// Builds a new card on every call, because a control can only have one parent. The
         /// bindings name no source, so they resolve against the card's inherited DataContext.
         /// </summary>
-        public static object Build_34(global::System.IServiceProvider P_0)
+        public static object BuildFanCard(IServiceProvider services)
         {
             var card = new Border
             {

@@ -15,9 +15,9 @@ namespace MyRGB.App;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class TemplateBuilders
     {
-        public static object Build_27(IServiceProvider serviceProvider)
+        public static object BuildThreadMeter(IServiceProvider serviceProvider)
         {
             XamlIlContext.Context<MainWindow> context = CreateContext(serviceProvider);
             var meter = new ProgressBar();
@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             meter.Maximum = 100d;
 
             var valueExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                .Property(XamlIlHelpers.bae(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(XamlIlHelpers.ThreadLoadPercent(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
             // The target property is set just before ProvideValue so the extension can read it,
             // and cleared right after so it never leaks into the next extension built on this
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
             // The StringFormat below rounds to a whole number and adds a percent sign, so 42.6
             // shows as "43 %".
             var tipExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                .Property(XamlIlHelpers.bae(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(XamlIlHelpers.ThreadLoadPercent(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
             ((CompiledBinding)tipExtension).StringFormat = "{0:0} %";
             context.ProvideTargetProperty = ToolTip.TipProperty;
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             return meter;
         }
 
-        public static object Build_28(IServiceProvider serviceProvider)
+        public static object BuildDriveRow(IServiceProvider serviceProvider)
         {
             XamlIlContext.Context<MainWindow> context = CreateContext(serviceProvider);
             var panel = new StackPanel();
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             header.Children.Add(title);
             context.PushParent(title);
             var titleExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                .Property(XamlIlHelpers.baj(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(XamlIlHelpers.DriveName(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
             context.ProvideTargetProperty = TextBlock.TextProperty;
             CompiledBinding titleBinding = titleExtension.ProvideValue(context);
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             Grid.SetColumn(detail, 1);
             detail.Classes.Add("muted");
             var detailExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                .Property(XamlIlHelpers.bam(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(XamlIlHelpers.DriveDetail(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
             context.ProvideTargetProperty = TextBlock.TextProperty;
             CompiledBinding detailBinding = detailExtension.ProvideValue(context);
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             meter.Minimum = 0d;
             meter.Maximum = 100d;
             var valueExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                .Property(XamlIlHelpers.bap(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(XamlIlHelpers.DrivePercent(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
             context.ProvideTargetProperty = RangeBase.ValueProperty;
             CompiledBinding valueBinding = valueExtension.ProvideValue(context);
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
             return panel;
         }
 
-        public static object Build_29(IServiceProvider serviceProvider)
+        public static object BuildSensorRow(IServiceProvider serviceProvider)
         {
             XamlIlContext.Context<MainWindow> context = CreateContext(serviceProvider);
             var row = new Grid();
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
             context.PushParent(label);
             label.Classes.Add("muted");
             var labelExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                .Property(XamlIlHelpers.bax(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(XamlIlHelpers.SensorRowHardware(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
             context.ProvideTargetProperty = TextBlock.TextProperty;
             CompiledBinding labelBinding = labelExtension.ProvideValue(context);
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
             context.PushParent(description);
             Grid.SetColumn(description, 1);
             var descriptionExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                .Property(XamlIlHelpers.bba(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(XamlIlHelpers.SensorRowName(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
             context.ProvideTargetProperty = TextBlock.TextProperty;
             CompiledBinding descriptionBinding = descriptionExtension.ProvideValue(context);
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
             context.PushParent(value);
             Grid.SetColumn(value, 2);
             var valueExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                .Property(XamlIlHelpers.bbd(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(XamlIlHelpers.SensorRowValue(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
             context.ProvideTargetProperty = TextBlock.TextProperty;
             CompiledBinding valueBinding = valueExtension.ProvideValue(context);
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
             context.ProvideTargetProperty = TextBlock.FontFamilyProperty;
             object monoFontValue = monoFont.ProvideValue(context);
             context.ProvideTargetProperty = null;
-            XamlDynamicSetters.bpi(value, monoFontValue);
+            XamlDynamicSetters.SetFontFamily(value, monoFontValue);
             value.FontSize = 12d;
             context.PopParent();
             ((ISupportInitialize)value).EndInit();
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
             return row;
         }
 
-        public static object Build_30(IServiceProvider serviceProvider)
+        public static object BuildGaugePanel(IServiceProvider serviceProvider)
         {
             XamlIlContext.Context<MainWindow> context = CreateContext(serviceProvider);
             var grid = new UniformGrid();

@@ -12,11 +12,11 @@ namespace MyRGB.App;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds one effect card in code. Every binding is by name against the card's DataContext, so
+    /// Builds one preset card in code. Every binding is by name against the card's DataContext, so
     /// each property named here (GlowShadow, IsActive, AccentBrush, ApplyCommand and the rest) must
     /// exist on the item view model or the binding stays unset.
     /// </summary>
-    private static Control BuildEffectCard()
+    private static Control BuildPresetCard()
     {
         // The outer border carries the glow, so the shadow is drawn outside the button rather than
         // being clipped by its template.

@@ -11,16 +11,16 @@ namespace MyRGB.App
 {
     public partial class MainWindow : Avalonia.Controls.Window
     {
-        private partial class XamlClosure_1
+        private partial class TemplateBuilders
         {
-            public static object Build_13(System.IServiceProvider p)
+            public static object BuildEffectPanel(System.IServiceProvider p)
             {
                 var panel = new WrapPanel();
                 panel.SetValue(WrapPanel.ItemWidthProperty, 134d, BindingPriority.Template);
                 return panel;
             }
 
-            public static object Build_14(System.IServiceProvider p)
+            public static object BuildEffectCard(System.IServiceProvider p)
             {
                 var card = new StackPanel();
                 card.Bind(ToolTip.TipProperty, new Binding("Id"));
@@ -49,7 +49,7 @@ namespace MyRGB.App
                 return card;
             }
 
-            public static object Build_15(System.IServiceProvider p)
+            public static object BuildColorEditor(System.IServiceProvider p)
             {
                 var grid = new Grid();
                 grid.ColumnDefinitions = new ColumnDefinitions
@@ -73,7 +73,7 @@ namespace MyRGB.App
                 return grid;
             }
 
-            public static object Build_16(System.IServiceProvider p)
+            public static object BuildNumberEditor(System.IServiceProvider p)
             {
                 var grid = new Grid();
                 grid.ColumnDefinitions = new ColumnDefinitions

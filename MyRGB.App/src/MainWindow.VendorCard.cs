@@ -20,14 +20,14 @@ namespace MyRGB.App;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds one vendor card. Every Binding path below is resolved by name against the card's
         /// inherited DataContext, so renaming a view-model property breaks only the binding and
         /// produces no compile error.
         /// </summary>
-        public static object Build_35(IServiceProvider serviceProvider)
+        public static object BuildVendorCard(IServiceProvider serviceProvider)
         {
             // The bottom margin spaces stacked cards apart.
             var card = new Border
@@ -124,8 +124,8 @@ public partial class MainWindow : Window
 
             var replacedList = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_36(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_37(serviceProvider))
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildWrapItemsPanel(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)BuildBadgeItem(serviceProvider))
             };
             replacedList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ControlledDevices"));
             replacedSection.Children.Add(replacedList);
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
 
             var missingList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_38(serviceProvider))
+                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)BuildBulletItem(serviceProvider))
             };
             missingList.Bind(ItemsControl.ItemsSourceProperty, new Binding("YouWouldLose"));
             missingSection.Children.Add(missingList);
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
 
             var componentsList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<ViewModels.ComponentViewModel>((_, _) => (Control)Build_39(serviceProvider))
+                ItemTemplate = new FuncDataTemplate<ViewModels.ComponentViewModel>((_, _) => (Control)BuildPluginItem(serviceProvider))
             };
             componentsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Components"));
             componentsSection.Children.Add(componentsList);
