@@ -123,8 +123,8 @@ public partial class MainWindow : Window
             colors.HorizontalAlignment = HorizontalAlignment.Left;
             colors.Width = 320;
             colors.Margin = new Thickness(0, 2, 0, 0);
-            // Shown only while StackHealthy is false; flashState below is shown only while it is
-            // true, so one of the two is visible at a time.
+            // Shown only while Included is true; flashState below is shown only while it is
+            // false, so one of the two is visible at a time.
             colors.Bind(Visual.IsVisibleProperty, new Binding("Included"));
             info.Children.Add(colors);
 
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
 
             var claim = new ToggleSwitch();
             // ToggleSwitch.IsChecked binds two-way by default, so flipping the switch writes back
-            // to ClaimDevices.
+            // to Included.
             claim.Bind(ToggleSwitch.IsCheckedProperty, new Binding("Included"));
             claim.OnContent = "MyRGB controls it";
             claim.OffContent = "Left alone";
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
             var flash = new Button();
             flash.Classes.Add("ghost");
             flash.Bind(Button.CommandProperty, new Binding("FlashCommand"));
-            // The button hides when HasInteractiveDevices is false, so FlashDevicesCmd can only be
+            // The button hides when CanFlash is false, so FlashCommand can only be
             // invoked while it is true.
             flash.Bind(Visual.IsVisibleProperty, new Binding("CanFlash"));
             flash.HorizontalAlignment = HorizontalAlignment.Right;
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
             actions.Children.Add(flashState);
 
             var dot = new Ellipse { Width = 7, Height = 7 };
-            // The dot takes its colour from FlashAccent, so it changes together with FlashStatus.
+            // The dot takes its colour from StatusBrush, so it changes together with StatusText.
             dot.Bind(Shape.FillProperty, new Binding("StatusBrush"));
             dot.VerticalAlignment = VerticalAlignment.Center;
             flashState.Children.Add(dot);

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         preview.Bind(Visual.IsVisibleProperty, new Binding("Supported"));
         previewHost.Children.Add(preview);
 
-        // The swatch and the preview share one panel and bind to CanPreview and its negation, so
+        // The swatch and the preview share one panel and bind to Supported and its negation, so
         // exactly one of them shows in the 84-pixel slot at a time.
         var swatch = new Border();
         swatch.Bind(Border.BackgroundProperty, new Binding("Swatch"));
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
         reportButton.Bind(Visual.IsVisibleProperty, new Binding("CanReport"));
         actions.Children.Add(reportButton);
 
-        // The reason box and its buttons are shown while IsReporting is true; Report and Cancel
+        // The reason box and its buttons are shown while Reporting is true; Report and Cancel
         // are expected to toggle that state through their commands.
         var reportPanel = new StackPanel { Spacing = 6 };
         reportPanel.Bind(Visual.IsVisibleProperty, new Binding("Reporting"));

@@ -12,8 +12,8 @@ namespace MyRGB.App;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds one sensor card. None of the bindings name a source, so they read Title, ValueText,
-    /// AccentBrush, IsAvailable and Percent from whatever DataContext the card receives.
+    /// Builds one sensor card. None of the bindings name a source, so they read Label, Value,
+    /// Brush, Available and Percent from whatever DataContext the card receives.
     /// </summary>
     private Control BuildSensorCard()
     {

@@ -20,7 +20,7 @@ public partial class MainWindow : Window
             var button = new Button();
             button.Classes.Add("swatch");
             button.Width = button.Height = 30;
-            // Toggles the "picked" class from the item's IsPicked, so the style follows the
+            // Toggles the "picked" class from the item's IsSelected, so the style follows the
             // selection without code in the item.
             button.BindClass("picked", new Binding("IsSelected"), null);
             button.Bind(Button.CommandProperty, new Binding("PickCommand"));

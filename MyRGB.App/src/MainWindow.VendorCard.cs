@@ -112,7 +112,7 @@ public partial class MainWindow : Window
 
             // Features now handled by the app
             var replacedSection = new StackPanel { Spacing = 6 };
-            // Visibility follows HasReplacedFeatures rather than the list's item count, so the
+            // Visibility follows HasControlledDevices rather than the list's item count, so the
             // view model must keep each Has* flag in step with its collection. Otherwise a kicker
             // heading shows above an empty list, or a filled list stays hidden.
             replacedSection.Bind(Visual.IsVisibleProperty, new Binding("HasControlledDevices"));
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
                 Orientation = Orientation.Horizontal,
                 Spacing = 10
             };
-            // Bound to the negation of IsConfirmingUninstall while the confirmation box binds to
+            // Bound to the negation of Confirming while the confirmation box binds to
             // the plain flag, so toggling that one property swaps the action row for the
             // confirmation. The two are never shown together.
             actions.Bind(Visual.IsVisibleProperty, new Binding("!Confirming"));
