@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -24,7 +23,7 @@ public partial class MainWindow : Window
             // The root is stored on the context before any property or binding is applied, so
             // extensions resolved below can reach it.
             context.IntermediateRoot = meter;
-            ((ISupportInitialize)meter).BeginInit();
+            meter.BeginInit();
             context.PushParent(meter);
             meter.Classes.Add("meter");
             meter.Orientation = Orientation.Vertical;
@@ -55,7 +54,7 @@ public partial class MainWindow : Window
             var tipExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
                 .Property(XamlIlHelpers.ThreadLoadPercent(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
-            ((CompiledBinding)tipExtension).StringFormat = "{0:0} %";
+            tipExtension.StringFormat = "{0:0} %";
             context.ProvideTargetProperty = ToolTip.TipProperty;
             CompiledBinding tipBinding = tipExtension.ProvideValue(context);
             context.ProvideTargetProperty = null;
@@ -64,7 +63,7 @@ public partial class MainWindow : Window
             // Each PushParent is matched by a PopParent before the matching EndInit, so the parent
             // stack is back at its starting depth when the method returns.
             context.PopParent();
-            ((ISupportInitialize)meter).EndInit();
+            meter.EndInit();
             return meter;
         }
 
@@ -73,13 +72,13 @@ public partial class MainWindow : Window
             XamlIlContext.Context<MainWindow> context = CreateContext(serviceProvider);
             var panel = new StackPanel();
             context.IntermediateRoot = panel;
-            ((ISupportInitialize)panel).BeginInit();
+            panel.BeginInit();
             context.PushParent(panel);
             panel.Spacing = 5d;
             panel.Margin = new Thickness(0d, 0d, 0d, 10d);
 
             var header = new Grid();
-            ((ISupportInitialize)header).BeginInit();
+            header.BeginInit();
             // The header is attached to the panel before its own children and bindings are set, so
             // it is already in the tree while they are being created.
             panel.Children.Add(header);
@@ -93,7 +92,7 @@ public partial class MainWindow : Window
             };
 
             var title = new TextBlock();
-            ((ISupportInitialize)title).BeginInit();
+            title.BeginInit();
             header.Children.Add(title);
             context.PushParent(title);
             var titleExtension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
@@ -105,10 +104,10 @@ public partial class MainWindow : Window
             title.Bind(TextBlock.TextProperty, titleBinding);
             title.FontWeight = FontWeight.SemiBold;
             context.PopParent();
-            ((ISupportInitialize)title).EndInit();
+            title.EndInit();
 
             var detail = new TextBlock();
-            ((ISupportInitialize)detail).BeginInit();
+            detail.BeginInit();
             header.Children.Add(detail);
             context.PushParent(detail);
             // Column 1 is the auto column. The title has no column set, so it stays in column 0.
@@ -122,13 +121,13 @@ public partial class MainWindow : Window
             context.ProvideTargetProperty = null;
             detail.Bind(TextBlock.TextProperty, detailBinding);
             context.PopParent();
-            ((ISupportInitialize)detail).EndInit();
+            detail.EndInit();
 
             context.PopParent();
-            ((ISupportInitialize)header).EndInit();
+            header.EndInit();
 
             var meter = new ProgressBar();
-            ((ISupportInitialize)meter).BeginInit();
+            meter.BeginInit();
             panel.Children.Add(meter);
             context.PushParent(meter);
             meter.Classes.Add("meter");
@@ -145,10 +144,10 @@ public partial class MainWindow : Window
             // meter.
             meter.Height = 6d;
             context.PopParent();
-            ((ISupportInitialize)meter).EndInit();
+            meter.EndInit();
 
             context.PopParent();
-            ((ISupportInitialize)panel).EndInit();
+            panel.EndInit();
             return panel;
         }
 
@@ -157,7 +156,7 @@ public partial class MainWindow : Window
             XamlIlContext.Context<MainWindow> context = CreateContext(serviceProvider);
             var row = new Grid();
             context.IntermediateRoot = row;
-            ((ISupportInitialize)row).BeginInit();
+            row.BeginInit();
             context.PushParent(row);
             // The label column is fixed at 260, the value column fits its text, and the
             // description gets the rest. Both text columns trim with an ellipsis instead of
@@ -171,7 +170,7 @@ public partial class MainWindow : Window
             row.Margin = new Thickness(0d, 2d, 0d, 2d);
 
             var label = new TextBlock();
-            ((ISupportInitialize)label).BeginInit();
+            label.BeginInit();
             row.Children.Add(label);
             context.PushParent(label);
             label.Classes.Add("muted");
@@ -184,10 +183,10 @@ public partial class MainWindow : Window
             label.Bind(TextBlock.TextProperty, labelBinding);
             label.TextTrimming = TextTrimming.CharacterEllipsis;
             context.PopParent();
-            ((ISupportInitialize)label).EndInit();
+            label.EndInit();
 
             var description = new TextBlock();
-            ((ISupportInitialize)description).BeginInit();
+            description.BeginInit();
             row.Children.Add(description);
             context.PushParent(description);
             Grid.SetColumn(description, 1);
@@ -200,10 +199,10 @@ public partial class MainWindow : Window
             description.Bind(TextBlock.TextProperty, descriptionBinding);
             description.TextTrimming = TextTrimming.CharacterEllipsis;
             context.PopParent();
-            ((ISupportInitialize)description).EndInit();
+            description.EndInit();
 
             var value = new TextBlock();
-            ((ISupportInitialize)value).BeginInit();
+            value.BeginInit();
             row.Children.Add(value);
             context.PushParent(value);
             Grid.SetColumn(value, 2);
@@ -223,10 +222,10 @@ public partial class MainWindow : Window
             XamlDynamicSetters.SetFontFamily(value, monoFontValue);
             value.FontSize = 12d;
             context.PopParent();
-            ((ISupportInitialize)value).EndInit();
+            value.EndInit();
 
             context.PopParent();
-            ((ISupportInitialize)row).EndInit();
+            row.EndInit();
             return row;
         }
 
@@ -235,11 +234,11 @@ public partial class MainWindow : Window
             XamlIlContext.Context<MainWindow> context = CreateContext(serviceProvider);
             var grid = new UniformGrid();
             context.IntermediateRoot = grid;
-            ((ISupportInitialize)grid).BeginInit();
+            grid.BeginInit();
             // Template priority sits below a local value, so a Columns value set directly on the
             // grid replaces this 4. With Rows unset, 10 children fill 3 rows.
             grid.SetValue(UniformGrid.ColumnsProperty, 4, BindingPriority.Template);
-            ((ISupportInitialize)grid).EndInit();
+            grid.EndInit();
             return grid;
         }
     }
