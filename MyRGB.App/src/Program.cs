@@ -9,7 +9,7 @@ namespace MyRGB.App;
 
 internal class Program
 {
-    /// <summary>True when the process was elevated (§10.3); cached for the tray.</summary>
+    /// <summary>True when the process was elevated; cached for the tray.</summary>
     public static bool IsElevated { get; } = CheckElevated();
 
     private const string HandoverName = @"Local\MyRGB.Handover";
@@ -96,7 +96,7 @@ internal class Program
         }
     }
 
-    /// <summary>Runs one of the bundled helpers elevated (§10.3).</summary>
+    /// <summary>Runs one of the bundled helpers elevated.</summary>
     public static bool Elevate(string fileName, string arguments)
     {
         try
